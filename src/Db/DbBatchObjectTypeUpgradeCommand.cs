@@ -39,7 +39,7 @@ namespace Expand.Data.Db
         {
             ClassInfo = Session.GetClassInfo<T>();
             // Lookup underlying database field, cannot use aliases
-            if ((LegacyField != null))
+            if ((LegacyField is not null))
             {
                 LegacyFieldMember = ClassInfo.GetMember(LegacyField.PropertyName);
                 // An aliased member has no column of its own, so its PersistentAlias expression is

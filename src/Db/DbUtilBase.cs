@@ -28,7 +28,7 @@ namespace Expand.Data.Db
 
         public event NewLogEntryEventHandler NewLogEntry;
 
-        protected void RaiseLogEvent(string Message, Exception ex)
+        protected void RaiseLogEvent(string Message, Exception ex = null)
         {
             // The file is written only when LogResults is set, but NewLogEntry subscribers get
             // every entry.

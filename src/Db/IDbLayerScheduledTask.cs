@@ -1,12 +1,9 @@
 using System.Threading.Tasks;
-using Expand.Objects;
 using DevExpress.Xpo.DB;
 using DevExpress.Data.Filtering;
 using DevExpress.Xpo;
 using Expand.Data.Objects;
 using Expand.Data;
-using DevExpress.Xpo.Helpers;
-using DevExpress.Utils;
 using System.Linq.Expressions;
 using DevExpress.Xpo.Metadata.Helpers;
 

@@ -8,14 +8,14 @@ namespace Expand.Data.Db
     /// grouped by step number, and post commands run after them, so later steps can rely on the
     /// renames and drops done by earlier ones.
     /// </summary>
-    public class Version110300
+    public class Version110300 : VersionUpgradeBase
     {
         /// <summary>
         /// Steps must stay in order: keys and indexes are dropped before columns are renamed,
         /// renamed columns are read when relinking, and the old code columns are dropped only in
         /// the last post step.
         /// </summary>
-        public static void Initialise(DbLayer Db)
+        public override void Initialise(DbLayer Db)
         {
             // drop foreign keys
             Db.AddPreCommand(110300, 1, new DbBasicUpgradeCommand("ALTER TABLE tblTransactions DROP CONSTRAINT FK_tblTransactions_Vendor", ex => true));

@@ -7,10 +7,10 @@ namespace Expand.Data.Db
     /// <summary>
     /// Build 160301 upgrade steps. Priority 2 runs after the priority 1 statements.
     /// </summary>
-    public class Version160301
+    public class Version160301 : VersionUpgradeBase
     {
 
-        public static void Initialise(DbLayer Db)
+        public override void Initialise(DbLayer Db)
         {
             // Fix alias property not inserted on build 160302 by copying current vaules
             // to the new field

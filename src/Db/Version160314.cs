@@ -4,10 +4,10 @@ namespace Expand.Data.Db
     /// <summary>
     /// Build 160314 upgrade steps.
     /// </summary>
-    public class Version160314
+    public class Version160314 : VersionUpgradeBase
     {
 
-        public static void Initialise(DbLayer Db)
+        public override void Initialise(DbLayer Db)
         {
 
             // Change all MRO Rates to Active=True

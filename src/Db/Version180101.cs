@@ -4,9 +4,9 @@ using Expand.Security.Authentication;
 
 namespace Expand.Data.Db
 {
-    public class Version180101
+    public class Version180101 : VersionUpgradeBase
     {
-        public static void Initialise(DbLayer Db)
+        public override void Initialise(DbLayer Db)
         {
             ///////////////////////////////
             ///

@@ -10,14 +10,14 @@ using Expand.Extensions;
 
 namespace Expand.Data.Db
 {
-    public class Version180201
+    public class Version180201 : VersionUpgradeBase
     {
         /// <summary>
         /// Registers the schema and data steps for 180201 and several later versions. The first
         /// argument is the version and the second is the order within it. The pre-commands rename
         /// columns, so any steps that use the new names must run after them.
         /// </summary>
-        public static void Initialise(DbLayer Db)
+        public override void Initialise(DbLayer Db)
         {
             Db.AddPreCommand(180201, 2000, new DbRenameColumnCommand("tblSale", "TypeID", "Category"));
 

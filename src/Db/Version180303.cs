@@ -3,9 +3,9 @@ using Microsoft.VisualBasic.CompilerServices;
 
 namespace Expand.Data.Db
 {
-    public class Version180303
+    public class Version180303 : VersionUpgradeBase
     {
-        public static void Initialise(DbLayer Db)
+        public override void Initialise(DbLayer Db)
         {
             // Each update copies LinkID into the typed column, but only where the row of that type
             // exists. The inner-join effect comes from the WHERE ... IS NOT NULL condition.

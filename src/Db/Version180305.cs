@@ -2,9 +2,9 @@ using DevExpress.Xpo;
 
 namespace Expand.Data.Db
 {
-    public class Version180305
+    public class Version180305 : VersionUpgradeBase
     {
-        public static void Initialise(DbLayer Db)
+        public override void Initialise(DbLayer Db)
         {
             // The index is dropped at order 900 and the foreign key at order 800, so both are gone
             // before the column drop at order 1000.

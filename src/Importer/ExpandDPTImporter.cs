@@ -2,8 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using DevExpress.Spreadsheet;
-using Expand.Data.EntityClasses;
-using Expand.Data.FluentAPI;
 namespace Expand.Data.Importer
 {
 	public class ExpandDPTImporter : System.ComponentModel.INotifyPropertyChanged

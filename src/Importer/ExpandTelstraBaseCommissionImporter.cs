@@ -10,14 +10,10 @@ using DevExpress.Data.Filtering;
 using Expand.Data.Objects;
 using DevExpress.Compression;
 using System.ComponentModel;
-using DevExpress.Xpo.DB.Helpers;
 using DevExpress.Spreadsheet;
 using Expand;
-using Expand.Enums;
 using System.Data.SqlClient;
 using DevExpress.Xpo.DB;
-using Expand.Licensing;
-using Expand.XlsImport;
 using File = System.IO.File;
 
 namespace Expand.Data.Importer {
@@ -406,8 +402,8 @@ namespace Expand.Data.Importer {
 					descriptor.IsObsolete = (Cxd[i, cBaseRemEnabled_Flag] ?? "") == "Y" ? false : true;
 					DateTime? StartDate = null;
 					DateTime? EndDate = null;
-					StartDate = Cxd.get_DateValue(i, cCxdStart_Date_Active);
-					EndDate = Cxd.get_DateValue(i, cCxdEnd_Date_Active);
+					StartDate = Cxd.DateValue(i, cCxdStart_Date_Active);
+					EndDate = Cxd.DateValue(i, cCxdEnd_Date_Active);
 					// The validity window only widens. The earliest start date is kept, and a row
 					// with no end date clears EndDate, meaning open-ended. A later end date
 					// replaces an earlier one only while an end date is already set.
@@ -477,8 +473,8 @@ namespace Expand.Data.Importer {
 			newlog.ProductType = ProductType;
 			newlog.Product = BaseRem[i, cBaseRemDescription];
 			List<string> EnabledProductTypes = new List<string> { "Voice Plans", "TID", "TBB", "Post Paid Mobile", "Fixed Voice", "Fixed Line", "DOT", "IAAS", "Complex Data", "Business Application", "Bundle", "Broadband Wireless", "BasicData", "BizEssentials", "Broadband Fixed" };
-			var StartDate = BaseRem.get_DateValue(i, cBaseRemStart_Date_Active);
-			var EndDate = BaseRem.get_DateValue(i, cBaseRemEnd_Date_Active);
+			var StartDate = BaseRem.DateValue(i, cBaseRemStart_Date_Active);
+			var EndDate = BaseRem.DateValue(i, cBaseRemEnd_Date_Active);
 			// EndDate is checked second and can set Allowed back to true. A row that started
 			// before StartFrom is still imported if it ends after StartFrom. For example, with
 			// StartFrom 2019-01-01, a row running 2018-06-01 to 2019-06-01 passes, and a row
@@ -691,8 +687,8 @@ namespace Expand.Data.Importer {
 					// the ATTRIBUTE8 value and the C2F suffix set above.
 					product.CommissionCode = LegacyProductCode;
 					product.Group = BaseRem[i, cBaseRemAttribute5];
-					product.Term = BaseRem.get_IntegerValue(i, cBaseRemAttribute3);
-					product.MonthlyRetailRevenue = BaseRem.get_IntegerValue(i, cBaseRemAttribute4);
+					product.Term = BaseRem.IntegerValue(i, cBaseRemAttribute3);
+					product.MonthlyRetailRevenue = BaseRem.IntegerValue(i, cBaseRemAttribute4);
 					product.Data1 = BaseRem[i, cBaseRemAttribute4];
 					product.Data5 = "Plan";
 					break;
@@ -745,13 +741,13 @@ namespace Expand.Data.Importer {
 					break;
 				case "Bundle":
 					product.ServiceType = VendorServiceTypeEnum.Fixed;
-					product.Term = BaseRem.get_IntegerValue(i, cBaseRemAttribute3);
+					product.Term = BaseRem.IntegerValue(i, cBaseRemAttribute3);
 					product.Data1 = BaseRem[i, cBaseRemAttribute3];
 					product.Data2 = BaseRem[i, cBaseRemAttribute4];
 					break;
 				case "Broadband Wireless":
 					product.ServiceType = VendorServiceTypeEnum.Fixed;
-					product.Term = BaseRem.get_IntegerValue(i, cBaseRemAttribute3);
+					product.Term = BaseRem.IntegerValue(i, cBaseRemAttribute3);
 					product.Data1 = BaseRem[i, cBaseRemAttribute3];
 					break;
 				case "BasicData":
@@ -762,7 +758,7 @@ namespace Expand.Data.Importer {
 					break;
 				case "Broadband Fixed":
 					product.ServiceType = VendorServiceTypeEnum.Fixed;
-					product.Term = BaseRem.get_IntegerValue(i, cBaseRemAttribute3);
+					product.Term = BaseRem.IntegerValue(i, cBaseRemAttribute3);
 					product.Data1 = BaseRem[i, cBaseRemAttribute3];
 					product.Data2 = BaseRem[i, cBaseRemAttribute4];
 					break;
@@ -781,9 +777,9 @@ namespace Expand.Data.Importer {
 			// They are still logged as imported and still get the supplier set.
 			if (!Dontimport) {
 				if (c2f) {
-					product.TotalBaseVendorCommission = BaseRem.get_DecimalValue(i, cBaseRemAttribute10);
+					product.TotalBaseVendorCommission = BaseRem.DecimalValue(i, cBaseRemAttribute10);
 				} else {
-					product.TotalBaseVendorCommission = BaseRem.get_DecimalValue(i, cBaseRemAttribute1);
+					product.TotalBaseVendorCommission = BaseRem.DecimalValue(i, cBaseRemAttribute1);
 				}
 				product.TotalBaseSaleCommission = product.TotalBaseVendorCommission;
 				// Any end date, even one in the future, marks the product obsolete. The log
@@ -804,7 +800,7 @@ namespace Expand.Data.Importer {
 			// bonus product. That pass uses ATTRIBUTE10 as the commission, and the same log entry
 			// is reused.
 			if (!c2f ) { 
-				if ((ProductType ?? "") == "Complex Data" && BaseRem.get_DecimalValue(i, cBaseRemAttribute10) > 0)
+				if ((ProductType ?? "") == "Complex Data" && BaseRem.DecimalValue(i, cBaseRemAttribute10) > 0)
 					ProcessBaseRemRecord(BaseRem, i, newlog, c2f: true);
 			}
 		}
@@ -869,8 +865,8 @@ namespace Expand.Data.Importer {
 				VendorServiceProduct product = CurrentProducts.FirstOrDefault(p => (p.LookupCode?.ToLower() ?? "") == (LookupCode.ToLower() ?? ""));
 
 
-				var StartDate = PpmCasual.get_DateValue(i, cPpmStart_Date_Active);
-				var EndDate = PpmCasual.get_DateValue(i, cPpmEnd_Date_Active);
+				var StartDate = PpmCasual.DateValue(i, cPpmStart_Date_Active);
+				var EndDate = PpmCasual.DateValue(i, cPpmEnd_Date_Active);
 				if (StartDate == null) {
 					newlog.ErrorDescription = string.Format("Commission StartDate was invalid for row {0} value was {1}", i + 1, PpmCasual[i, cPpmStart_Date_Active]);
 					newlog.Imported = false;
@@ -903,7 +899,7 @@ namespace Expand.Data.Importer {
 					newlog.Product = product.Title;
 					product.Group = PlanCode;
 					product.Data4 = PpmCasual[i, cPpmDescription];
-					product.TotalBaseVendorCommission = PpmCasual.get_DecimalValue(i, cPpmAttribute1);
+					product.TotalBaseVendorCommission = PpmCasual.DecimalValue(i, cPpmAttribute1);
 					product.TotalBaseSaleCommission = product.TotalBaseVendorCommission;
 					if (product.EffectiveTill != null) {
 						if (!product.IsObsolete)
@@ -960,8 +956,8 @@ namespace Expand.Data.Importer {
 				VendorServiceProduct product = CurrentProducts.FirstOrDefault(p => (p.LookupCode?.ToLower() ?? "") == (LookupCode.ToLower() ?? ""));
 
 
-				var StartDate = Mro.get_DateValue(i, cPpmStart_Date_Active);
-				var EndDate = Mro.get_DateValue(i, cPpmEnd_Date_Active);
+				var StartDate = Mro.DateValue(i, cPpmStart_Date_Active);
+				var EndDate = Mro.DateValue(i, cPpmEnd_Date_Active);
 				if (StartDate == null) {
 					newlog.ErrorDescription = string.Format("Commission StartDate was invalid for row {0} value was {1}", i + 1, Mro[i, cPpmStart_Date_Active]);
 					newlog.Imported = false;
@@ -998,7 +994,7 @@ namespace Expand.Data.Importer {
 						else if (Type.StartsWith("M"))
 							product.IsMro = true;
 						// The commission amount is read from the TAG column.
-						product.TotalBaseVendorCommission = Mro.get_DecimalValue(i, cMroTag);
+						product.TotalBaseVendorCommission = Mro.DecimalValue(i, cMroTag);
 						product.TotalBaseSaleCommission = product.TotalBaseVendorCommission;
 						if (product.EffectiveTill != null) {
 							if (!product.IsObsolete)
@@ -1045,8 +1041,8 @@ namespace Expand.Data.Importer {
 				product = CurrentProducts.FirstOrDefault(p => (p.LookupCode?.ToLower() ?? "") == (LookupCode?.ToLower() ?? ""));
 
 
-				var StartDate = BaseRemVas.get_DateValue(i, cBaseRemVasStart_Date_Active);
-				var EndDate = BaseRemVas.get_DateValue(i, cBaseRemVasEnd_Date_Active);
+				var StartDate = BaseRemVas.DateValue(i, cBaseRemVasStart_Date_Active);
+				var EndDate = BaseRemVas.DateValue(i, cBaseRemVasEnd_Date_Active);
 				if (StartDate == null) {
 					newlog.ErrorDescription = string.Format("Commission StartDate was invalid for row {0} value was {1}", i + 1, BaseRemVas[i, cBaseRemVasStart_Date_Active]);
 					newlog.Imported = false;
@@ -1076,7 +1072,7 @@ namespace Expand.Data.Importer {
 					// A "NAVMAN" ATTRIBUTE14 overrides the group taken from ATTRIBUTE2.
 					if ((BaseRemVas[i, cBaseRemVasAttribute14] ?? "") == "NAVMAN")
 						product.Group = "NAVMAN";
-					product.TotalBaseVendorCommission = BaseRemVas.get_DecimalValue(i, cBaseRemVasAttribute1);
+					product.TotalBaseVendorCommission = BaseRemVas.DecimalValue(i, cBaseRemVasAttribute1);
 					product.TotalBaseSaleCommission = product.TotalBaseVendorCommission;
 					if (product.EffectiveTill != null) {
 						if (!product.IsObsolete)
@@ -1122,8 +1118,8 @@ namespace Expand.Data.Importer {
 				product = CurrentProducts.FirstOrDefault(p => (p.LookupCode?.ToLower() ?? "") == (LookupCode?.ToLower() ?? ""));
 
 
-				var StartDate = Rebate.get_DateValue(i, cRebateStart_Date_Active);
-				var EndDate = Rebate.get_DateValue(i, cRebateEnd_Date_Active);
+				var StartDate = Rebate.DateValue(i, cRebateStart_Date_Active);
+				var EndDate = Rebate.DateValue(i, cRebateEnd_Date_Active);
 				if (StartDate == null) {
 					newlog.ErrorDescription = string.Format("Commission StartDate was invalid for row {0} value was {1}", i + 1, Rebate[i, cRebateStart_Date_Active]);
 					newlog.Imported = false;
@@ -1147,7 +1143,7 @@ namespace Expand.Data.Importer {
 						product.EffectiveTill = null;
 					product.Title = Rebate[i, cRebateDescription];
 					newlog.Product = product.Title;
-					product.TotalBaseVendorCommission = Rebate.get_DecimalValue(i, cRebateAttribute1);
+					product.TotalBaseVendorCommission = Rebate.DecimalValue(i, cRebateAttribute1);
 					product.TotalBaseSaleCommission = product.TotalBaseVendorCommission;
 					if (product.EffectiveTill != null) {
 						if (!product.IsObsolete)

@@ -1,6 +1,5 @@
 using DevExpress.Xpo;
 using Expand.Data.Objects;
-using Expand.Objects;
 
 namespace Expand.Data.Db.ObjectUpgrader
 {

@@ -1,0 +1,9 @@
+namespace Expand.Data
+{
+    public interface ISessionCreator
+    {
+        ExpandSession CreateSession();
+
+        ExpandSession CreateSession(int UserId);
+    }
+}

@@ -1,0 +1,12 @@
+namespace Expand.Data.Objects
+{
+    public enum VendorServiceTypeEnum
+    {
+        Mobile,
+        Fixed,
+        TID,
+        TBB,
+        PostPaidMobile,
+        ComplexData
+    }
+}

@@ -1,0 +1,9 @@
+namespace Expand.Data
+{
+    public enum eXpandDbInitializeResultEnum
+    {
+        OK,
+        DbUpgradeRequired,
+        BadValue
+    }
+}
