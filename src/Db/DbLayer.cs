@@ -129,9 +129,8 @@ namespace Expand.Data.Db
         {
             get
             {
-                // Throws a NullReferenceException if no exception has been recorded yet, because
-                // fLastException is then null.
-                return fLastError + ", error: " + fLastException.Message;
+                // The exception part is empty when no exception has been recorded.
+                return fLastError + ", error: " + fLastException?.Message;
             }
         }
 

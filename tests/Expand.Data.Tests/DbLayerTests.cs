@@ -1,0 +1,117 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Expand.Data.Db;
+using Expand.Data.Objects;
+using Xunit;
+
+namespace Expand.Data.Tests
+{
+    public class DbLayerTests
+    {
+        static Settings ReadSettings(DbLayer db)
+        {
+            return db.GetSession().FindObject<Settings>(null);
+        }
+
+        static void SetVersion(DbLayer db, int version)
+        {
+            using (var session = db.GetSession())
+            {
+                session.FindObject<Settings>(null).DBVersion = version;
+                session.CommitChanges();
+            }
+        }
+
+        [Fact]
+        public void NewDatabaseIsCreatedAtTheApplicationVersionAndOpensAgain()
+        {
+            using (var test = new TestDb(initialize: false))
+            {
+                var log = new List<string>();
+                test.Db.LogInfo += log.Add;
+                Assert.Equal(eXpandDbInitializeResultEnum.OK, test.Db.Initialize());
+                Assert.Contains("Loaded 2 scheduled tasks and started timer", log);
+                var settings = ReadSettings(test.Db);
+                Assert.Equal(1, settings.ID);
+                Assert.Equal(190108, settings.DBVersion);
+                Assert.Equal(190108, settings.DBBetaVersion);
+                Assert.NotNull(DataModule.OnCreateSession(5).FindObject<Settings>(null));
+
+                using (var again = new DbLayer(test.ConnectionString))
+                {
+                    var log2 = new List<string>();
+                    again.LogInfo += log2.Add;
+                    Assert.Equal(eXpandDbInitializeResultEnum.OK, again.Initialize());
+                    Assert.DoesNotContain("Upgrade Required", log2);
+                }
+            }
+        }
+
+        [Fact]
+        public void OlderOrMissingVersionIsReported()
+        {
+            using (var test = new TestDb())
+            {
+                SetVersion(test.Db, 180304);
+                using (var older = new DbLayer(test.ConnectionString))
+                    Assert.Equal(eXpandDbInitializeResultEnum.DbUpgradeRequired, older.Initialize());
+
+                SetVersion(test.Db, 0);
+                using (var none = new DbLayer(test.ConnectionString))
+                {
+                    Assert.Equal(eXpandDbInitializeResultEnum.BadValue, none.Initialize());
+                    Assert.Equal(", error: ", none.LastError);
+                }
+            }
+        }
+
+        [Fact]
+        public void UpgradeRunsOnlyNewerStepsAndStampsTheVersionOnlyWhenAllSucceed()
+        {
+            using (var test = new TestDb())
+            {
+                Assert.True(test.Db.UpgradeDb());
+                Assert.Empty(test.Db.PreCommands.Concat(test.Db.Commands));
+                Assert.Equal(190108, ReadSettings(test.Db).DBVersion);
+
+                SetVersion(test.Db, 190107);
+                using (var db = new DbLayer(test.ConnectionString))
+                {
+                    var log = new List<string>();
+                    db.LogInfo += log.Add;
+                    Assert.Equal(eXpandDbInitializeResultEnum.DbUpgradeRequired, db.Initialize());
+                    Assert.ThrowsAny<Exception>(() => db.UpgradeDb());
+                    Assert.All(db.PreCommands.Concat(db.Commands), c => Assert.Equal(190108, c.Build));
+                    Assert.StartsWith("Executing NQ: exec sp_rename 'tblDealerBandAssignmentTemplate'", log.First(l => l.StartsWith("Executing")));
+                }
+                Assert.Equal(190107, ReadSettings(test.Db).DBVersion);
+
+                // Every version class registers its steps for a database older than all of them.
+                SetVersion(test.Db, 100000);
+                using (var db = new DbLayer(test.ConnectionString))
+                {
+                    db.Initialize();
+                    Assert.ThrowsAny<Exception>(() => db.UpgradeDb());
+                    var builds = db.PreCommands.Concat(db.Commands).Select(c => c.Build).ToList();
+                    Assert.Subset(builds.ToHashSet(), new HashSet<int> { 110300, 160301, 160314, 180101, 180201, 180303, 180305, 190108 });
+                }
+                Assert.Equal(100000, ReadSettings(test.Db).DBVersion);
+            }
+        }
+
+        [Fact]
+        public void SessionsOfAUserStampTheirSaves()
+        {
+            using (var test = new TestDb())
+            {
+                var session = ((ISessionCreator)test.Db).CreateSession(7);
+                var dealer = new Dealer(session);
+                session.CommitChanges();
+                var stored = test.Db.GetSession().GetObjectByKey<Dealer>(dealer.ID);
+                Assert.Equal(7, stored.CreatedBy);
+                Assert.Equal(7, stored.LastModifiedBy);
+            }
+        }
+    }
+}
