@@ -52,7 +52,7 @@ namespace Expand.Data.Objects
             return current?.Percent ?? PaymentWholePercentLegacy;
         }
 
-        // Writes every change back to PaymentPercentsData, so that the descriptor is saved with it.
+        // Writes each added percent back to PaymentPercentsData, so that the descriptor is saved with it.
         class PaymentPercentCollection : Collection<VendorServiceProductDescriptorPaymentPercent>
         {
             readonly VendorServiceProductDescriptor owner;
@@ -77,24 +77,6 @@ namespace Expand.Data.Objects
             protected override void InsertItem(int index, VendorServiceProductDescriptorPaymentPercent item)
             {
                 base.InsertItem(index, item);
-                Store();
-            }
-
-            protected override void SetItem(int index, VendorServiceProductDescriptorPaymentPercent item)
-            {
-                base.SetItem(index, item);
-                Store();
-            }
-
-            protected override void RemoveItem(int index)
-            {
-                base.RemoveItem(index);
-                Store();
-            }
-
-            protected override void ClearItems()
-            {
-                base.ClearItems();
                 Store();
             }
         }
