@@ -15,7 +15,7 @@ namespace Expand.Data.UserActivityReport
         public static string GetHTML(User user)
         {
             StringBuilder result = new StringBuilder();
-            result.AppendLine("<h1 id='NotesReminderDue'>Notes Reminder Due</h2>");
+            result.AppendLine("<h1 id='NotesReminderDue'>Notes Reminder Due</h1>");
 
             result.AppendLine("<table>");
 
@@ -30,7 +30,8 @@ namespace Expand.Data.UserActivityReport
             foreach (ViewRecord item in reminders)
             {
                 result.AppendLine("<tr>");
-                result.AppendLine("<td></td>");
+                for (int i = 0; i < reminders.Properties.Count; i++)
+                    result.AppendLine("<td>" + System.Net.WebUtility.HtmlEncode(Convert.ToString(item[i])) + "</td>");
                 result.AppendLine("</tr>");
             }
             result.AppendLine("</table>");
