@@ -14,8 +14,7 @@ namespace DevExpress.Xpo
 {
     public enum SortingDirection
     {
-        Ascending,
-        Descending
+        Ascending
     }
 
     public class SortProperty
@@ -23,12 +22,9 @@ namespace DevExpress.Xpo
         public SortProperty(CriteriaOperator property, SortingDirection direction)
         {
             Property = property;
-            Direction = direction;
         }
 
         internal CriteriaOperator Property { get; }
-
-        internal SortingDirection Direction { get; }
     }
 
     public class SortingCollection : List<SortProperty>
@@ -36,12 +32,10 @@ namespace DevExpress.Xpo
         internal IEnumerable<object> Sort(IEnumerable<object> objects)
         {
             var list = objects.ToList();
-            // A stable sort, last key first, gives the order of all keys together.
+            // Ascending is the only direction. A stable sort, last key first, gives the order of all keys
+            // together.
             foreach (var sort in Enumerable.Reverse(this))
-            {
-                int sign = sort.Direction == SortingDirection.Ascending ? 1 : -1;
-                list = list.OrderBy(o => sort.Property.Evaluate(o), Comparer<object>.Create((a, b) => sign * CriteriaOperator.Compare(a, b))).ToList();
-            }
+                list = list.OrderBy(o => sort.Property.Evaluate(o), Comparer<object>.Create(CriteriaOperator.Compare)).ToList();
             return list;
         }
     }

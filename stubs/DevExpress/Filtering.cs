@@ -201,7 +201,7 @@ namespace DevExpress.Data.Filtering
         }
     }
 
-    public enum GroupOperatorType
+    enum GroupOperatorType
     {
         And,
         Or
@@ -216,7 +216,7 @@ namespace DevExpress.Data.Filtering
         {
         }
 
-        public GroupOperator(GroupOperatorType type, params CriteriaOperator[] operands)
+        internal GroupOperator(GroupOperatorType type, params CriteriaOperator[] operands)
         {
             this.type = type;
             this.operands = operands.Where(o => o is not null).ToArray();

@@ -29,9 +29,9 @@ namespace DevExpress.Xpo
 
         public Session Session { get; }
 
-        public bool IsLoading { get; internal set; }
+        internal bool IsLoading { get; set; }
 
-        public bool IsDeleted { get; internal set; }
+        internal bool IsDeleted { get; set; }
 
         protected virtual void AfterConstruction()
         {
@@ -116,7 +116,7 @@ namespace DevExpress.Xpo
             DataLayer = layer;
         }
 
-        public IDataLayer DataLayer { get; }
+        internal IDataLayer DataLayer { get; }
 
         internal XPDictionary Dictionary => DataLayer.Dictionary;
 

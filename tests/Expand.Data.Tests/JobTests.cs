@@ -213,7 +213,7 @@ namespace Expand.Data.Tests
                 var view = t.Db.GetSession().GetView<Note>(new FunctionOperator(FunctionOperatorType.Contains, new OperandProperty("Subject"), new OperandValue(prefix)));
                 foreach (var name in names)
                     view.AddProperty(new ViewProperty(name, new OperandProperty(name)) { Fetch = name != "ID" });
-                view.Sorting.Add(new SortProperty(new OperandProperty("Subject"), SortingDirection.Descending));
+                view.Sorting.Add(new SortProperty(new OperandProperty("Subject"), SortingDirection.Ascending));
                 return view;
             }
             using var union = new ExpandViewUnion();
@@ -247,7 +247,7 @@ namespace Expand.Data.Tests
                 Assert.All(union, r => Assert.Equal(due, props["ReminderDue"].GetValue(r)));
                 return union.Select(r => (string)props["Subject"].GetValue(r)).ToArray();
             }
-            Assert.Equal(new[] { "B2", "B1", "A2", "A1" }, Load());
+            Assert.Equal(new[] { "B1", "B2", "A1", "A2" }, Load());
             union.Criteria = new FunctionOperator(FunctionOperatorType.Contains, new OperandProperty("Subject"), new OperandValue("2"));
             Assert.Equal(new[] { "B2", "A2" }, Load());
         }
