@@ -148,7 +148,7 @@ namespace Expand.Data
             {
                 Audit audit = new Audit(Session);
                 audit.AuditEvent = "Auth Failed";
-                audit.Value = $"Attempted login from hardware {UserHardwareId} with Username {user}";
+                audit.Value = $"Attempted login from hardware {UserHardwareId} with Username {Username}";
                 if (user != null)
                 {
                     user.FailedPasswordAttemptWindowStart = DateAndTime.Now;

@@ -11,8 +11,8 @@ namespace Expand.Data.Objects
         {
         }
 
-        int fUserId;
-        public int UserId { get { return fUserId; } set { SetPropertyValue(nameof(UserId), ref fUserId, value); } }
+        // The signed-in user, found by the Username that a new session is given.
+        public int UserId => Session.FindObject<User>(User.Fields.Username == Username)?.ID ?? 0;
         string fConnectionKey;
         public string ConnectionKey { get { return fConnectionKey; } set { SetPropertyValue(nameof(ConnectionKey), ref fConnectionKey, value); } }
         string fUsername;
