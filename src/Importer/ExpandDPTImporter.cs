@@ -34,6 +34,7 @@ namespace Expand.Data.Importer
                 // The sheet is chosen only after a successful load, so the row count reported
                 // below comes from this worksheet.
                 DPT.SheetIndex = 2;
+                DPT.ResetRowCount();
             }
 			catch (Exception e)
 			{
@@ -89,6 +90,11 @@ namespace Expand.Data.Importer
 
 		private void UpdateProgress(string message, ImportLogTelstraInvoice newlog = null)
 		{
+			var data = new ProgressUpdateEventArgs(DPT?.RowCount ?? 0, CurrentProgress, message) { Log = newlog };
+			if (syncContext != null && syncContext != SynchronizationContext.Current)
+				syncContext.Post(UpdateProgressObject, data);
+			else
+				UpdateProgressObject(data);
 		}
 
 		private void UpdateProgressObject(object e)

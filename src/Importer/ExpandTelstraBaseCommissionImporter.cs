@@ -835,6 +835,7 @@ namespace Expand.Data.Importer {
 			if (ProcessMroAroSheet)
 				ProcessSheetMro();
 			syncContext.Send((object obj) => { session.CommitChanges(); }, null);
+			syncContext.Send(UpdateProgressObject, null);
 		}
 		void ProcessSheetCasual() {
 			DevExpress.Data.CurrencyDataController.DisableThreadingProblemsDetection = true;
@@ -1202,8 +1203,7 @@ namespace Expand.Data.Importer {
 		int CurrentProgress;
 		/// <summary>
 		/// Messages are always queued, but they are only sent on to listeners when more than one
-		/// second has passed since the last flush. Anything queued after the final flush waits
-		/// until a later call.
+		/// second has passed since the last flush, and once when ProcessProducts ends.
 		/// </summary>
 		void UpdateProgress(string message, CommissionImportLog newlog = null) {
 			this.QueuedLogs.Enqueue(new ProgressUpdateEventArgs(CurrentImportFile?.RowCount ?? 0, CurrentProgress, message) { Log = newlog });

@@ -125,9 +125,9 @@ namespace Expand.Data.Importer
             {
                 UpdateProgress($"Loading invoice file {invFilePath }...");
                 // This loads directly into Book, not through ImportFile.LoadDocument, so the
-                // cached row count is not reset here. It relies on the count not having been read
-                // before the load.
+                // cached row count (read by UpdateProgress before the load) is reset here.
                 Inv.Book.LoadDocument(invFilePath);
+                Inv.ResetRowCount();
 
                 UpdateProgress($"Matching columns for Invoice");
                 if (!Inv.IsColumnsMatched()) throw new Exception($"Invalid column headers for Invoice");
@@ -177,9 +177,7 @@ namespace Expand.Data.Importer
         }
 
         /// <summary>
-        /// Row 0 holds the headers, so data rows run from 1 to RowCount. Because the loop is
-        /// inclusive, the last index is one past the final used row when the used range starts at
-        /// row 0.
+        /// Row 0 holds the headers, so data rows run from 1 to RowCount.
         /// </summary>
         public void ProcessImport(bool PerformChecksOnly = false)
         {
@@ -312,12 +310,11 @@ namespace Expand.Data.Importer
                         p.UpdateDetails();
 
                         log.Imported = true;
-                        // Changes are committed every 50 rows. No final commit is made after the
-                        // loop, so the rows after the last multiple of 50 stay pending in the
-                        // session.
+                        // Changes are committed every 50 rows and once after the loop.
                         if (i % 50 == 0) Session.CommitChanges();
                     }
                 }
+                if (!PerformChecksOnly) Session.CommitChanges();
             }
             catch (Exception ex)
             {

@@ -70,7 +70,7 @@ namespace Expand.Data.Importer
                 // The count is cached on first read. Changing sheets or loading a file by any
                 // route other than LoadDocument needs ResetRowCount to be called.
                 if (fRowCount == -1)
-                    fRowCount = Sheet.GetUsedRange().RowCount;
+                    fRowCount = Math.Max(Sheet.GetUsedRange().RowCount - 1, 0); // data rows: the header row is not counted
                 return fRowCount;
             }
         }
