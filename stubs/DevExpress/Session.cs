@@ -248,6 +248,11 @@ namespace DevExpress.Xpo
 
         public SelectedData ExecuteQuery(string sql)
         {
+            return Read(sql);
+        }
+
+        SelectedData Read(string sql, params object[] parameters)
+        {
             return (SelectedData)Execute(command =>
             {
                 var results = new List<SelectStatementResult>();
@@ -267,7 +272,7 @@ namespace DevExpress.Xpo
                     } while (reader.NextResult());
                 }
                 return new SelectedData(results.ToArray());
-            }, sql);
+            }, sql, parameters);
         }
 
         // SQLite hands back 64-bit integers; a value is given in its column's declared type.
@@ -297,20 +302,7 @@ namespace DevExpress.Xpo
 
         List<object[]> Query(string sql, params object[] parameters)
         {
-            return (List<object[]>)Execute(command =>
-            {
-                var rows = new List<object[]>();
-                using (var reader = command.ExecuteReader())
-                {
-                    while (reader.Read())
-                    {
-                        var values = new object[reader.FieldCount];
-                        reader.GetValues(values);
-                        rows.Add(values);
-                    }
-                }
-                return rows;
-            }, sql, parameters);
+            return Read(sql, parameters).ResultSet[0].Rows.Select(r => r.Values).ToList();
         }
 
         static void AddParameters(DbCommand command, object[] parameters)
