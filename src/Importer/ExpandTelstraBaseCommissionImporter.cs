@@ -977,7 +977,7 @@ namespace Expand.Data.Importer {
 						product.CommissionRateGroup = "Post Paid Mobile";
 					}
 
-					if (product.IsNew || Enabled) {
+					if (newlog.IsNewProduct || Enabled) {
 						product.EffectiveFrom = StartDate.Value;
 						if (EndDate != null)
 							product.EffectiveTill = EndDate;

@@ -75,7 +75,7 @@ namespace Expand.Data.Importer
         protected void OnChanged([CallerMemberName] string propertyName = "")
         {
             if (syncContext != null && SynchronizationContext.Current != syncContext)
-                syncContext.Send(o => OnChanged((string)o), propertyName);
+                syncContext.Send(o => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs((string)o)), propertyName);
             else
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }

@@ -10,6 +10,12 @@ namespace Expand.Data.Objects
         {
         }
 
+        protected override void AfterConstruction()
+        {
+            base.AfterConstruction();
+            SaleCommissionMultiplier = 1;
+        }
+
         VendorServiceProduct fProduct;
         public VendorServiceProduct Product { get { return fProduct; } set { SetPropertyValue(nameof(Product), ref fProduct, value); } }
         Sale fSale;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading;
 using ClosedXML.Excel;
 using DevExpress.Data.Filtering;
 using DevExpress.Xpo;
@@ -205,7 +206,10 @@ namespace Expand.Data.Tests
                 ["XXTLS_BASE_REM_VAS.csv"] = Csv(C("LOOKUP_CODE=VA1", "DESCRIPTION=Tracker", "TAG=VT1", start, "ATTRIBUTE1=5", "ATTRIBUTE2=Vas", "ATTRIBUTE14=NAVMAN")),
                 ["XXTLS_REBATE_AMOUNT.csv"] = Csv(C("LOOKUP_CODE=RB1", "DESCRIPTION=Rebate", "TAG=RT1", start, "ATTRIBUTE1=15")),
                 ["XXTLS_PPM_CASUAL.csv"] = Csv(C("LOOKUP_CODE=CS1", "DESCRIPTION=Casual", "TAG=CT1", start, "ATTRIBUTE1=12", "ATTRIBUTE7=Casual Plan", "ATTRIBUTE14=PLAN1")),
-                ["XXTLS_MRO_OFFSET_ARO.csv"] = Csv(C("LOOKUP_CODE=MR1", "DESCRIPTION=MROCODE", "TAG=30", "ENABLED_FLAG=R", start, "ATTRIBUTE1=24", "ATTRIBUTE3=MRO", "ATTRIBUTE4=Handset MRO")),
+                ["XXTLS_MRO_OFFSET_ARO.csv"] = Csv(
+                    C("LOOKUP_CODE=MR1", "DESCRIPTION=MROCODE", "TAG=30", "ENABLED_FLAG=R", start, "ATTRIBUTE1=24", "ATTRIBUTE3=MRO", "ATTRIBUTE4=Handset MRO"),
+                    // A new product is filled in whatever its flag.
+                    C("LOOKUP_CODE=M1", "DESCRIPTION=ARO24", "TAG=45", "ENABLED_FLAG=A", start, "ATTRIBUTE1=24", "ATTRIBUTE3=ARO")),
             };
             int supplierId;
             using (var session = db.Db.GetSession())
@@ -219,7 +223,11 @@ namespace Expand.Data.Tests
 
             using (var session = db.Db.GetSession())
             {
+                // Built where no context is current, as in a console program: it falls back to a plain context.
+                var context = SynchronizationContext.Current;
+                SynchronizationContext.SetSynchronizationContext(null);
                 var importer = new ExpandTelstraBaseCommissionImporter(session.GetObjectByKey<Supplier>(supplierId)) { StartFrom = new DateTime(2019, 1, 1), AutoCommit = true };
+                SynchronizationContext.SetSynchronizationContext(context);
                 var events = new List<ProgressUpdateEventArgs>();
                 var errors = new List<string>();
                 importer.ProgressUpdate += (s, e) => events.Add(e);
@@ -228,7 +236,7 @@ namespace Expand.Data.Tests
                 importer.ProcessProducts();
                 Assert.Empty(errors);
                 var logs = events.Select(e => e.Log).OfType<CommissionImportLog>().ToList();
-                Assert.Equal(2 + 6 + 1 + 1 + 1 + 1, logs.Count);
+                Assert.Equal(2 + 6 + 1 + 1 + 1 + 2, logs.Count);
                 Assert.Equal(new[] { "Product Type Not Supported currently", "Before Start From Date" }, logs.Where(l => l.ErrorDescription != null).Select(l => l.ErrorDescription));
                 Assert.False(logs.Single(l => l.Line == 1 && l.FileName == "BaseRem").IsNewProduct);
             }
@@ -236,8 +244,8 @@ namespace Expand.Data.Tests
             using (var session = db.Db.GetSession())
             {
                 var products = session.GetObjectByKey<Supplier>(supplierId).Products.ToDictionary(p => p.CommissionCode);
-                Assert.Equal(new[] { "CC1", "CD1", "CD1C2F", "CT1", "MROCODE", "PPM1", "RT1", "T1", "VT1" }, products.Keys.OrderBy(k => k));
-                Assert.Equal(9, Count<VendorServiceProduct>(db));
+                Assert.Equal(new[] { "ARO24", "CC1", "CD1", "CD1C2F", "CT1", "MROCODE", "PPM1", "RT1", "T1", "VT1" }, products.Keys.OrderBy(k => k));
+                Assert.Equal(10, Count<VendorServiceProduct>(db));
                 var voice = products["CC1"];
                 Assert.Equal(("Activation", "Incremental", "Tier", "Band", 50m), (voice.Data1, voice.Data2, voice.Data3, voice.Data4, voice.TotalBaseVendorCommission));
                 Assert.Equal(("TID Standalone", "20M", "36M", "Winback"), (products["T1"].Group, products["T1"].Data1, products["T1"].Data2, products["T1"].Data3));
@@ -254,6 +262,8 @@ namespace Expand.Data.Tests
                 Assert.Equal(("NAVMAN", 5m), (products["VT1"].Group, products["VT1"].TotalBaseVendorCommission));
                 Assert.Equal(("Casual Plan", "PLAN1", 12m), (products["CT1"].Title, products["CT1"].Group, products["CT1"].TotalBaseVendorCommission));
                 Assert.Equal(("Handset MRO", true, 30m), (products["MROCODE"].Title, products["MROCODE"].IsMro, products["MROCODE"].TotalBaseVendorCommission));
+                var aro = products["ARO24"];
+                Assert.Equal(("ARO 24", "ARO", "ARO", true, 45m), (aro.Title, aro.Group, aro.Data5, aro.IsAro, aro.TotalBaseVendorCommission));
                 Assert.Equal(15m, products["RT1"].TotalBaseVendorCommission);
             }
 

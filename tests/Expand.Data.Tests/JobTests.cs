@@ -110,7 +110,7 @@ namespace Expand.Data.Tests
                 Assert.Equal(("Plan Spend 24m", "Plan", 24, VendorServiceTypeEnum.Mobile, true), (vp.Title, vp.Category, vp.Term, vp.ServiceType, vp.IsObsolete));
                 Assert.Equal(("Plan Spend 12m", 12), (v[2].Product.Title, v[2].Product.Term));
                 var c0 = Assert.Single(v[0].Commissions);
-                Assert.Equal((300m, 300m, 60m, saleDate), (c0.BaseVendorCommission, c0.TotalVendorCommission, c0.BaseSaleCommission, c0.DateExpected));
+                Assert.Equal((300m, 300m, 60m, 60m, saleDate), (c0.BaseVendorCommission, c0.TotalVendorCommission, c0.BaseSaleCommission, c0.TotalSaleCommission, c0.DateExpected));
                 Assert.Equal(0m, Assert.Single(v[2].Commissions).BaseVendorCommission);
             }
         }
