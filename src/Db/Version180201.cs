@@ -218,6 +218,7 @@ namespace Expand.Data.Db
                                                                             FROM tblSale
                                                                             INNER JOIN tblSaleDealerAssignment ON tblSaleDealerAssignment.Sale = tblsale.ID"
                 ));
+            Db.AddPostCommand(180201, 1005, new DbActionUpgradeCommand(UpgradeTBSPTMaterialToVendorServices));
 
             Db.AddPostCommand(180203, 1000, new DbBasicUpgradeCommand(@"UPDATE tblNote SET InternalOnly = 0, InternalManagementOnly = 0"));
             Db.AddPostCommand(180208, 1000, new DbBasicUpgradeCommand(@"UPDATE tblSaleDealerAssignment SET DisableView = 0, DisableEdit = 0"));

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using DevExpress.Xpo;
 using Expand.Data.Db;
 using Expand.Data.Objects;
 using Xunit;
@@ -97,6 +98,52 @@ namespace Expand.Data.Tests
                     Assert.Subset(builds.ToHashSet(), new HashSet<int> { 110300, 160301, 160314, 180101, 180201, 180303, 180305, 190108 });
                 }
                 Assert.Equal(100000, ReadSettings(test.Db).DBVersion);
+            }
+        }
+
+        [Fact]
+        public void Upgrade180201TurnsTbsMaterialLinesIntoVendorServices()
+        {
+            using (var test = new TestDb())
+            {
+                int soldId, unsoldId;
+                using (var session = test.Db.GetSession())
+                {
+                    var oem = new Part(session) { Code = "TBS-OEM" };
+                    var sold = new Sale(session) { SaleDate = new DateTime(2018, 2, 3), Status = new SaleStatus(session) { IsSold = true } };
+                    var unsold = new Sale(session) { SaleDate = new DateTime(2018, 2, 4) };
+                    new Material(session) { Sale = sold, Part = oem, TotalGrossProfit = 120m, Quantity = 1 };
+                    new Material(session) { Sale = sold, Part = new Part(session) { Code = "TBS-GP Commision" }, TotalGrossProfit = 80m, Quantity = 1 };
+                    new Material(session) { Sale = unsold, Part = oem, TotalGrossProfit = 50m, Quantity = 1 };
+                    new Material(session) { Part = oem, TotalGrossProfit = 10m, Quantity = 1 };
+                    new Material(session) { Sale = sold, Part = new Part(session) { Code = "OTHER" }, TotalGrossProfit = 30m, Quantity = 1 };
+                    session.CommitChanges();
+                    (soldId, unsoldId) = (sold.ID, unsold.ID);
+                }
+                SetVersion(test.Db, 180200);
+                using (var db = new DbLayer(test.ConnectionString))
+                {
+                    db.Initialize();
+                    Assert.ThrowsAny<Exception>(() => db.UpgradeDb());
+                    var step = Assert.Single(db.Commands.OfType<DbActionUpgradeCommand>(), c => c.Build == 180201);
+                    for (int run = 0; run < 2; run++)
+                        using (var uow = db.GetSession())
+                            step.ExecuteCommand(uow, db);
+                }
+
+                using (var session = test.Db.GetSession())
+                {
+                    var services = new XPCollection<VendorService>(session).OrderBy(v => v.ID).ToList();
+                    Assert.Equal(new[] { "TBSPT-OEM", "TBSPT-SALE", "TBSPT-OEM" }, services.Select(v => v.Product.LookupCode));
+                    Assert.Equal(new[] { soldId, soldId, unsoldId }, services.Select(v => v.Sale.ID));
+                    Assert.All(services, v => Assert.Equal((1m, v.Sale.SaleDate), (v.SaleCommissionMultiplier, v.SubmissionDate)));
+                    Assert.Equal(new[] { (120m, 120m, 120m, 120m), (80m, 80m, 80m, 80m) }, services.Take(2).Select(v => Assert.Single(v.Commissions))
+                        .Select(c => (c.BaseVendorCommission, c.BaseSaleCommission, c.TotalVendorCommission, c.TotalSaleCommission)));
+                    Assert.Empty(services[2].Commissions);
+                    var lines = new XPCollection<Material>(session).OrderBy(m => m.ID).ToList();
+                    Assert.Equal(new[] { "converted", "converted", "converted", "converted", null }, lines.Select(m => m.Comment));
+                    Assert.Equal(new[] { 0m, 0m, 0m, 1m, 1m }, lines.Select(m => m.Quantity));
+                }
             }
         }
 
