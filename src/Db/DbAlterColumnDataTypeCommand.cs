@@ -31,7 +31,7 @@ namespace Expand.Data.Db
         {
             // Doubling "]" keeps a column name such as "a]b" inside its brackets as [a]]b].
             string SqlCommand = "ALTER TABLE " + fTableName + " ALTER COLUMN [" + (fColumnName ?? "").Replace("]", "]]") + "] " + fNewDataType;
-            Upgrader.ExecuteDbCommandNonQuery(Session, SqlCommand, this.HandleException);
+            Upgrader.ExecuteDbCommandNonQuery(Session, SqlCommand, fHandleException);
         }
     }
 }

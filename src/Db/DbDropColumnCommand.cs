@@ -28,7 +28,7 @@ namespace Expand.Data.Db
         {
             // Doubling "]" keeps the column name within its bracket quoting.
             string SqlCommand = "ALTER TABLE " + fTableName + " DROP COLUMN [" + (fColumnName ?? "").Replace("]", "]]") + "]";
-            Upgrader.ExecuteDbCommandNonQuery(Session, SqlCommand, this.HandleException);
+            Upgrader.ExecuteDbCommandNonQuery(Session, SqlCommand, fHandleException);
         }
     }
 }

@@ -31,9 +31,8 @@ namespace Expand.Data.Db
 
         protected override void ExecuteCommand(UnitOfWork Session)
         {
-            // Rows whose id occurs more than once, ordered by id so each id's codes are grouped;
-            // the outer filter uses the literal column ID, not IdColumn.
-            var ds = Upgrader.ExecuteDbCommandQuery(Session, Conversions.ToString("SELECT [" + IdColumn + "], [" + CodeColumn + "] FROM [" + TableName + "] WHERE ID IN (SELECT [" + IdColumn + "] FROM [" + TableName + "] GROUP BY [" + IdColumn + "] HAVING COUNT([" + IdColumn + "]) > 1) ORDER BY [" + IdColumn + "]"), null);
+            // Rows whose id occurs more than once, ordered by id so each id's codes are grouped.
+            var ds = Upgrader.ExecuteDbCommandQuery(Session, Conversions.ToString("SELECT [" + IdColumn + "], [" + CodeColumn + "] FROM [" + TableName + "] WHERE [" + IdColumn + "] IN (SELECT [" + IdColumn + "] FROM [" + TableName + "] GROUP BY [" + IdColumn + "] HAVING COUNT([" + IdColumn + "]) > 1) ORDER BY [" + IdColumn + "]"), null);
             // Maps an id to the codes of the rows sharing it; -1 collects rows whose id is null.
             var d = new Dictionary<int, List<string>>();
             if (ds != null && ds.ResultSet != null && ds.ResultSet.Length > 0)
@@ -77,8 +76,8 @@ namespace Expand.Data.Db
                 var fnIdentityOn = Path.GetTempFileName();
                 // Identity insert must be off before explicit ids are written, and is switched
                 // back on after the loop.
-                File.WriteAllText(fnIdentityOff, DbScripts.tblkCostCodesSetIdIdentityOff);
-                File.WriteAllText(fnIdentityOn, DbScripts.tblkCostCodesSetIdIdentityOn);
+                File.WriteAllText(fnIdentityOff, DbScripts.tblkCostCodesSetIdIdentityOff.Replace("tblkCostCodes", TableName));
+                File.WriteAllText(fnIdentityOn, DbScripts.tblkCostCodesSetIdIdentityOn.Replace("tblkCostCodes", TableName));
                 var connectionString = ((ConnectionProviderSql)Upgrader.Datastore).ConnectionString;
                 var sci0 = GetSqlCmdLineForFile(connectionString, fnIdentityOff);
                 Upgrader.RaiseLogInfo("Running Command: " + sci0.FileName + " " + sci0.Arguments);
@@ -106,9 +105,10 @@ namespace Expand.Data.Db
                         // with max 100, B becomes 101 and C 102. An empty table gives 0 here, so
                         // the first new id is 1.
                         var tStockMaxId = Conversions.ToInteger(Upgrader.ExecuteDbCommandScalar(Session, "SELECT MAX([" + IdColumn + "]) FROM [" + TableName + "]", null));
-                        // Rows are matched by code, so two rows with the same code both move to
-                        // the same new id.
-                        Upgrader.ExecuteDbCommandNonQuery(Session, Conversions.ToString("UPDATE [" + TableName + "] SET [" + IdColumn + "]=" + Conversions.ToString(tStockMaxId + 1) + " WHERE [" + System.Convert.ToString(CodeColumn) + "]='" + (baseId[lngI] ?? "").Replace("'", "''") + "'"), null);
+                        // One row is matched by its code and its duplicated (or null) id, so a row
+                        // with the same code elsewhere, or a second row with this code and id, keeps
+                        // its id.
+                        Upgrader.ExecuteDbCommandNonQuery(Session, Conversions.ToString("UPDATE TOP (1) [" + TableName + "] SET [" + IdColumn + "]=" + Conversions.ToString(tStockMaxId + 1) + " WHERE [" + System.Convert.ToString(CodeColumn) + "]='" + (baseId[lngI] ?? "").Replace("'", "''") + "' AND [" + IdColumn + "]" + (item.Key >= 0 ? "=" + item.Key : " IS NULL")), null);
                     }
                 }
                 var sci1 = GetSqlCmdLineForFile(connectionString, fnIdentityOn);

@@ -252,6 +252,7 @@ namespace Expand.Data.Db
             else if ((CurrentVersion == 0)) // Cannot connect to DB
             {
                 RaiseLogInfo("Contact your system administrator, Db Version = 0");
+                us.Dispose();
                 return eXpandDbInitializeResultEnum.BadValue;
             }
             else if (CurrentVersion < AppVersion)
@@ -268,6 +269,7 @@ namespace Expand.Data.Db
                 }
                 else
                 {
+                    us.Dispose();
                     return result;
                 }
             }
@@ -281,6 +283,7 @@ namespace Expand.Data.Db
 
             // Start up the DB layer
             us = new ExpandSession(DataLayer);
+            us.Dispose();
             // Scheduled reports
             RaiseLogInfo("Starting Scheduled Task Manager");
             ScheduledTaskManager = new ScheduledTaskManager(this);
@@ -334,6 +337,7 @@ namespace Expand.Data.Db
             ResetDatastore();
 
             us = new ExpandSession(DataLayer);
+            us.Dispose();
             RaiseLogInfo(string.Format("Performing Post-Start Upgrade Commands any commands > {0}", CurrentVersion));
             {
                 // Perform Main upgrade
@@ -661,7 +665,7 @@ namespace Expand.Data.Db
                     return null;
                 }
 
-                break;
+                return us;
             }
 
             // Tries above 3 means every attempt failed, so no session is returned.
@@ -693,6 +697,7 @@ namespace Expand.Data.Db
 
         private void ResetDatastore()
         {
+            fDataLayer?.Dispose();
             fDatastore = null;
             fDataLayer = null;
         }

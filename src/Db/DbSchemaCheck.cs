@@ -73,17 +73,24 @@ namespace Expand.Data.Db
                         foreach (XPMemberInfo m in entity.ObjectProperties)
                         {
                             columns.DefaultView.RowFilter = "COLUMN_NAME = '" + m.MappingField + "'";
-                            if (m.ReferenceType != null)
+                            // Only a reference whose column exists in the table is altered.
+                            if (m.ReferenceType != null && columns.DefaultView.Count > 0)
                                 if (m.ReferenceType.KeyProperty.StorageType != typeof(string))
                                 {
                                     Open();
-                                    // Table and column names have ] doubled to keep the bracketed
-                                    // identifiers intact. The column is changed to INT whatever
-                                    // its current type is.
-                                    cmd.CommandText = "ALTER TABLE [" + entity.TableName?.Replace("]", "]]") + "] ALTER COLUMN [" +
-                                                      m.MappingField?.Replace("]", "]]") + "] INT";
-                                    cmd.ExecuteNonQuery();
-                                    Close();
+                                    try
+                                    {
+                                        // Table and column names have ] doubled to keep the bracketed
+                                        // identifiers intact. The column is changed to INT whatever
+                                        // its current type is.
+                                        cmd.CommandText = "ALTER TABLE [" + entity.TableName?.Replace("]", "]]") + "] ALTER COLUMN [" +
+                                                          m.MappingField?.Replace("]", "]]") + "] INT";
+                                        cmd.ExecuteNonQuery();
+                                    }
+                                    finally
+                                    {
+                                        Close();
+                                    }
                                 }
                         }
                 }

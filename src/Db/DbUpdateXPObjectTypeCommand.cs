@@ -37,7 +37,7 @@ namespace Expand.Data.Db
         {
             // Single quotes are doubled so that type names stay inside their SQL string literals.
             string SqlCommand = "UPDATE XPObjectType SET TypeName='" + (typeof(T).FullName ?? "").Replace("'", "''") + "' WHERE TypeName='" + (fOldClassName ?? "").Replace("'", "''") + "'";
-            Upgrader.ExecuteDbCommandNonQuery(Session, SqlCommand, this.HandleException);
+            Upgrader.ExecuteDbCommandNonQuery(Session, SqlCommand, fHandleException);
         }
     }
 }

@@ -29,15 +29,21 @@ namespace Expand.Data.Db
         }
 
         /// <summary>
-        /// This is async void, so an exception thrown by a task is not observed here, and the tasks
-        /// that follow it in the same pass are skipped. Tasks are awaited one at a time, in list
-        /// order.
+        /// Tasks are awaited one at a time, in list order. A task that throws is logged and the
+        /// pass goes on with the next one, as this async void handler has no caller to observe it.
         /// </summary>
         private async void MainTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             foreach (var st in ScheduledTasks)
             {
-                await st.Run(AttachedDbLayer, false);
+                try
+                {
+                    await st.Run(AttachedDbLayer, false);
+                }
+                catch (Exception ex)
+                {
+                    AttachedDbLayer.RaiseLogInfo("Error with ScheduledTask " + st.GetType().Name + " - " + ex.ToFullMessage());
+                }
             }
             // This is set only after every task in the pass has finished.
             LastRunTime = DateTime.Now;

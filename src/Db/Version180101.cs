@@ -465,7 +465,7 @@ namespace Expand.Data.Db
                 @"UPDATE tblSale SET channelManagerId = tblDealer.AccountManager
                 FROM [tblSale] 
                 LEFT JOIN [tblDealer] ON Dealer = tblDealer.ID 
-                WHERE NOT tblSale.channelManagerId is null"));
+                WHERE tblSale.channelManagerId is null"));
 
             #endregion
 

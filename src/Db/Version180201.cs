@@ -194,11 +194,10 @@ namespace Expand.Data.Db
                                                                               ,[LockedOn]
                                                                           FROM [tblTaskItemType]"));
 
-            // Copies task items that have a template. The +25 and +3 offsets assume the copied
-            // types and templates land at those ID distances from the originals. LinkType is set
-            // to 1.
+            // Copies task items that have a template. Each copy points at the copied type and
+            // template (LinkType 1) with the same title as its original's. LinkType is set to 1.
             Db.AddPostCommand(180201, 1002, new DbBasicUpgradeCommand(@"INSERT INTO tblTaskItem (CreatedBy, CreatedOn, LastModifiedBy, LastModifiedOn, [GUID], CompletedBy, CompletedOn, [Order],[TaskType],[Value],[IsCompleted],[Comments],[Index],[Project],[TaskTemplate],[AssignedOn],LinkType,AssignedTo,Dealer,Job,Entity, Sale, Supplier, [User]) SELECT
-        [CreatedBy] ,[CreatedOn] ,[LastModifiedBy],[LastModifiedOn],NEWID(),[CompletedBy],[CompletedOn],[Order],[TaskType] + 25,[Value],[IsCompleted],[Comments],[Index],[Project],[TaskTemplate] + 3,[AssignedOn],1,[AssignedTo],[Dealer],[Job],[Entity],[Sale],[Supplier],[User]
+        [CreatedBy] ,[CreatedOn] ,[LastModifiedBy],[LastModifiedOn],NEWID(),[CompletedBy],[CompletedOn],[Order],(SELECT MIN(n.ID) FROM tblTaskItemType n INNER JOIN tblTaskItemType o ON n.Title = o.Title WHERE o.ID = tblTaskItem.TaskType AND n.LinkType = 1),[Value],[IsCompleted],[Comments],[Index],[Project],(SELECT MIN(n.ID) FROM tblTaskItemTemplate n INNER JOIN tblTaskItemTemplate o ON n.Title = o.Title WHERE o.ID = tblTaskItem.TaskTemplate AND n.LinkType = 1),[AssignedOn],1,[AssignedTo],[Dealer],[Job],[Entity],[Sale],[Supplier],[User]
     FROM [tblTaskItem]
     WHERE not TaskTemplate is null"));
 
@@ -259,7 +258,8 @@ namespace Expand.Data.Db
 
                 CriteriaOperator cMaterial = null;
                 cMaterial = cMaterial.AddWith((Material.Fields.Part.Code == "TBS-OEM") | (Material.Fields.Part.Code == "TBS-GP Commision"), true);
-                cMaterial = cMaterial.AddWith(!new BinaryOperator(Material.Fields.Comment, "converted"), true);
+                // A line with no comment is not yet converted either.
+                cMaterial = cMaterial.AddWith(new FunctionOperator(FunctionOperatorType.IsNull, Material.Fields.Comment) | !new BinaryOperator(Material.Fields.Comment, "converted"), true);
                 Matertials.Criteria = cMaterial;
 
                 var OemVsp = uow.GetTBSPTOemVendorServiceProduct();

@@ -98,6 +98,19 @@ namespace Expand.Data.Tests
                     Assert.Subset(builds.ToHashSet(), new HashSet<int> { 110300, 160301, 160314, 180101, 180201, 180303, 180305, 190108 });
                 }
                 Assert.Equal(100000, ReadSettings(test.Db).DBVersion);
+
+                // A step hands its failure to its own handler; the duplicate check reads the
+                // table's own id column.
+                using (var uow = test.Db.GetSession())
+                {
+                    var handled = new List<Exception>();
+                    Func<Exception, bool> tolerate = ex => { handled.Add(ex); return true; };
+                    new DbDropColumnCommand("tblUser", "Gone", tolerate).ExecuteCommand(uow, test.Db);
+                    new DbAlterColumnDataTypeCommand("tblUser", "Gone", "INT", tolerate).ExecuteCommand(uow, test.Db);
+                    Assert.Equal(2, handled.Count);
+                    uow.ExecuteNonQuery("CREATE TABLE tblkCodes ([CodeID] INT, [Code] NVARCHAR(10)); INSERT INTO tblkCodes VALUES (1, 'A'), (2, 'B')");
+                    new DbDuplicateIndexCommand("tblkCodes", "CodeID", "Code").ExecuteCommand(uow, test.Db);
+                }
             }
         }
 

@@ -84,8 +84,9 @@ namespace Expand.Data.Tests
                 new MobilePlanCommission(s) { Plan = new MobilePlan(s) { Title = "Other" }, CallSpend = spend, Term = term12, Amount = 999m };
                 var sale = new Sale(s) { SaleDate = saleDate };
                 var phone = new MobilePhone(s) { Description = "Phone 1" };
-                new MobileContract(s) { Sale = sale, Plan = plan, PlanCallSpend = spend, PlanTerm = term24, ClientReference = "REF1", Phone = phone, PlanGrossProfit = 60m };
-                new MobileContract(s) { Sale = sale, Plan = plan, PlanCallSpend = spend, PlanTerm = term24, PhoneSerialNumber = "SN2", ClientReference = "REF2" };
+                var (mroRate, mroTerm) = (new MobileMRORate(s), new MobileMROTerm(s));
+                new MobileContract(s) { Sale = sale, Plan = plan, PlanCallSpend = spend, PlanTerm = term24, ClientReference = "REF1", Phone = phone, PlanGrossProfit = 60m, MRORate = mroRate, MROTerm = mroTerm, MROPriceEx = 25m };
+                new MobileContract(s) { Sale = sale, Plan = plan, PlanCallSpend = spend, PlanTerm = term24, PhoneSerialNumber = "SN2", ClientReference = "REF2", MRORate = mroRate, MROTerm = mroTerm, MROPriceEx = 25m };
                 new MobileContract(s) { Sale = sale, Plan = plan, PlanCallSpend = spend, PlanTerm = term12 };
                 new MobileContract(s) { Plan = plan, PlanCallSpend = spend, PlanTerm = term24 };
                 s.CommitChanges();
@@ -112,6 +113,11 @@ namespace Expand.Data.Tests
                 var c0 = Assert.Single(v[0].Commissions);
                 Assert.Equal((300m, 300m, 60m, 60m, saleDate), (c0.BaseVendorCommission, c0.TotalVendorCommission, c0.BaseSaleCommission, c0.TotalSaleCommission, c0.DateExpected));
                 Assert.Equal(0m, Assert.Single(v[2].Commissions).BaseVendorCommission);
+                // Both MRO contracts share one MRO product at their price; no empty product is left.
+                var products = new XPCollection<VendorServiceProduct>(s).ToList();
+                Assert.Equal(3, products.Count);
+                var mro = Assert.Single(products, p => p.IsMro);
+                Assert.Equal((25m, true), (mro.TotalBaseVendorCommission, mro.IsObsolete));
             }
         }
 

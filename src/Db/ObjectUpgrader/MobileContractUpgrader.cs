@@ -67,9 +67,16 @@ namespace Expand.Data.Db.ObjectUpgrader
                 op = op.AddWith(new BinaryOperator(VendorServiceProduct.Fields.TotalBaseVendorCommission.PropertyName, obj.MROPriceEx.ToOperandValue()));
 
                 var mroProduct = obj.Session.FindObject<VendorServiceProduct>(op);
+                // A missing MRO product is created with the looked-up values, so the next contract
+                // at this price finds it.
                 if (mroProduct == null)
                 {
-                    new VendorServiceProduct(obj.Session);
+                    mroProduct = new VendorServiceProduct(obj.Session);
+                    mroProduct.IsAuditing = false;
+                    mroProduct.IsMro = true;
+                    mroProduct.TotalBaseVendorCommission = obj.MROPriceEx;
+                    mroProduct.ServiceType = VendorServiceTypeEnum.Mobile;
+                    mroProduct.IsObsolete = true;
                 }
             }
 
