@@ -72,10 +72,10 @@ namespace Expand.Data
 
                             }
                             existing.Delete(true);
-                            // Cleared before the commit so that a later retry cannot delete the
-                            // same row twice.
-                            existing = null;
                             session.CommitChanges();
+                            // Cleared only once the commit has succeeded, so a failed commit is
+                            // tried again and reported when the tries run out.
+                            existing = null;
                             return new AuthenticateUserResult(AuthenticateUserResult.AuthenticateUserStatusEnum.Successful);
                         }
                         catch (Exception tex)
@@ -178,7 +178,7 @@ namespace Expand.Data
                     {
                         return new AuthenticateUserResult(AuthenticateUserResult.AuthenticateUserStatusEnum.UserNotAssignedToDealer);
                     }
-                    else if (user.Dealer.Inactive && !user.Dealer.Status.IsPartialRegistration)
+                    else if (user.Dealer.Inactive && user.Dealer.Status?.IsPartialRegistration != true)
                     {
                         return new AuthenticateUserResult(AuthenticateUserResult.AuthenticateUserStatusEnum.DealerInactive);
                     }
@@ -194,7 +194,7 @@ namespace Expand.Data
                 if (UserSessionId >= 0)
                 {
                     // Session Throttling
-                    UserSession session = Session.FindObject<UserSession>(UserSession.Fields.Username == Username & UserSession.Fields.IsDisconnected == false.ToOperandValue());
+                    UserSession session = Session.FindObject<UserSession>(UserSession.Fields.Username == user.Username & UserSession.Fields.IsDisconnected == false.ToOperandValue());
                     if (session == null)
                     {
                         session = InitNewSession(Session, UserHardwareId, UserSessionId.ToString(), user);

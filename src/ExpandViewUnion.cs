@@ -14,8 +14,8 @@ namespace Expand.Data
     {
         private List<XPView> views = new List<XPView>();
         /// <summary>
-        /// Every view must have the same property count and names as the first view, so that
-        /// records from all views line up by index.
+        /// Every view must have the same property count and names, in the same order, as the first
+        /// view, so that records from all views line up by index.
         /// </summary>
         public void AddView(XPView view)
         {
@@ -33,7 +33,7 @@ namespace Expand.Data
                         foreach (ViewProperty prop2 in views[0].Properties)
                         {
 
-                            if ((prop.Name ?? "") == (prop2.Name ?? ""))
+                            if ((prop.Name ?? "") == (prop2.Name ?? "") && view.Properties.IndexOf(prop) == views[0].Properties.IndexOf(prop2))
                             {
                                 exists = true;
                             }
@@ -52,6 +52,10 @@ namespace Expand.Data
 
         int LoadingCount;
         bool IsLoading;
+        Exception LoadError;
+        /// <summary>
+        /// Raised with AsyncCompletedEventArgs, whose Error is the first failed load's exception.
+        /// </summary>
         public event EventHandler LoadDataCompleted;
 
         /// <summary>
@@ -61,6 +65,7 @@ namespace Expand.Data
         private void LoadViews()
         {
             this.Clear();
+            LoadError = null;
             // Here we issue asynchronous
             IsLoading = true;
             foreach (XPView view in this.views)
@@ -81,26 +86,31 @@ namespace Expand.Data
                 }
             }
 
+            // The start loop counts as one more load, finished here, so loads that completed or
+            // sent no callback while it ran still complete the union.
+            LoadingCount += 1;
             IsLoading = false;
-
+            LoadViews_Complete(null, null);
         }
 
         private void LoadViews_Complete(System.Collections.ICollection[] result, Exception ex)
         {
             // Records are copied only after the last pending load finishes, in the order the views
-            // were added.
+            // were added, and only when no load failed.
             LoadingCount -= 1;
+            LoadError = LoadError ?? ex;
             if (!IsLoading & LoadingCount == 0)
             {
-                foreach (XPView view in this.views)
-                {
-                    foreach (ViewRecord record in view)
+                if (LoadError == null)
+                    foreach (XPView view in this.views)
                     {
-                        this.Add(record);
+                        foreach (ViewRecord record in view)
+                        {
+                            this.Add(record);
+                        }
                     }
-                }
 
-                LoadDataCompleted?.Invoke(this, new EventArgs());
+                LoadDataCompleted?.Invoke(this, new AsyncCompletedEventArgs(LoadError, false, null));
             }
         }
 
@@ -109,7 +119,7 @@ namespace Expand.Data
             LoadViews();
         }
         /// <summary>
-        /// The getter reads the first view's Criteria, but the setter writes Filter on every view.
+        /// The Filter of every view: it narrows each view's own Criteria.
         /// </summary>
         public DevExpress.Data.Filtering.CriteriaOperator Criteria
         {
@@ -117,7 +127,7 @@ namespace Expand.Data
             {
                 if (views.Count > 0)
                 {
-                    return views[0].Criteria;
+                    return views[0].Filter;
                 }
                 return null;
             }
@@ -201,8 +211,8 @@ namespace Expand.Data
         }
 
         /// <summary>
-        /// Throws when no view has been added. Properties whose type cannot be resolved are skipped
-        /// without using up an index.
+        /// Throws when no view has been added. Properties whose type cannot be resolved are skipped,
+        /// but still use up their index.
         /// </summary>
         public PropertyDescriptorCollection GetItemProperties(PropertyDescriptor[] listAccessors)
         {
@@ -218,11 +228,11 @@ namespace Expand.Data
                     {
                         Type tp = DevExpress.Xpo.Metadata.Helpers.CriteriaTypeResolver.ResolveType(views[0].ObjectClassInfo, prop.Property);
                         result.Add(new ViewPropertyDescriptor(prop.Name, tp, index));
-                        index += 1;
                     }
                     catch (Exception)
                     {
                     }
+                    index += 1;
                 }
             }
 

@@ -192,6 +192,7 @@ namespace DevExpress.Xpo
 
         public CriteriaOperator Filter
         {
+            get { return filter; }
             set
             {
                 filter = value;

@@ -86,6 +86,7 @@ namespace Expand.Data.Tests
                 AddUser(uow, "nodealer", null);
                 AddUser(uow, "closed", AddDealer(uow, inactive: true));
                 AddUser(uow, "partial", AddDealer(uow, inactive: true, partial: true));
+                AddUser(uow, "nostatus", new Dealer(uow) { Inactive = true });
                 AddUser(uow, "noseat", AddDealer(uow), allowLogin: false);
                 AddUser(uow, "super", null, allowLogin: false).IsSuperUser = true;
                 uow.CommitChanges();
@@ -95,6 +96,7 @@ namespace Expand.Data.Tests
             Check(Status.UserNotAssignedToDealer, t.Db.AuthenticateUser("nodealer", Pwd));
             Check(Status.DealerInactive, t.Db.AuthenticateUser("closed", Pwd));
             Check(Status.Successful, t.Db.AuthenticateUser("partial", Pwd));
+            Check(Status.DealerInactive, t.Db.AuthenticateUser("nostatus", Pwd));
             Check(Status.UserNotAssignedSeat, t.Db.AuthenticateUser("noseat", Pwd));
             Check(Status.Successful, t.Db.AuthenticateUser("super", Pwd));
         }

@@ -217,45 +217,58 @@ namespace Expand.Data.Tests
             XPView View(string prefix, params string[] names)
             {
                 var view = t.Db.GetSession().GetView<Note>(new FunctionOperator(FunctionOperatorType.Contains, new OperandProperty("Subject"), new OperandValue(prefix)));
+                // "Lower" is fetched but its type does not resolve, so it has no descriptor.
                 foreach (var name in names)
-                    view.AddProperty(new ViewProperty(name, new OperandProperty(name)) { Fetch = name != "ID" });
+                    view.AddProperty(new ViewProperty(name, name == "Lower" ? new FunctionOperator(FunctionOperatorType.Lower, new OperandProperty("Subject")) : new OperandProperty(name)) { Fetch = name != "ID" });
                 view.Sorting.Add(new SortProperty(new OperandProperty("Subject"), SortingDirection.Ascending));
                 return view;
             }
             using var union = new ExpandViewUnion();
-            union.AddView(View("B", "Subject", "ID", "ReminderDue"));
+            union.AddView(View("B", "Subject", "ID", "Lower", "ReminderDue"));
             Assert.Equal("New views property count doesn't match", Assert.Throws<Exception>(() => union.AddView(View("A", "Subject", "ReminderDue"))).Message);
-            Assert.Equal("New view contains property not in current view", Assert.Throws<Exception>(() => union.AddView(View("A", "Subject", "ID", "Description"))).Message);
-            union.AddView(View("A", "Subject", "ID", "ReminderDue"));
+            Assert.Equal("New view contains property not in current view", Assert.Throws<Exception>(() => union.AddView(View("A", "Subject", "ID", "Lower", "Description"))).Message);
+            Assert.Equal("New view contains property not in current view", Assert.Throws<Exception>(() => union.AddView(View("A", "ID", "Subject", "Lower", "ReminderDue"))).Message);
+            union.AddView(View("A", "Subject", "ID", "Lower", "ReminderDue"));
 
             var props = union.GetItemProperties(null);
             Assert.Equal(new[] { ("Subject", typeof(string)), ("ReminderDue", typeof(DateTime)) },
                 props.Cast<System.ComponentModel.PropertyDescriptor>().Select(p => (p.Name, p.PropertyType)));
 
-            string[] Load()
+            Exception error = null;
+            string[] Load(ExpandViewUnion target)
             {
                 var old = SynchronizationContext.Current;
                 var context = new PumpedContext();
                 bool done = false;
-                EventHandler handler = (o, e) => done = true;
-                union.LoadDataCompleted += handler;
+                EventHandler handler = (o, e) => (done, error) = (true, ((System.ComponentModel.AsyncCompletedEventArgs)e).Error);
+                target.LoadDataCompleted += handler;
                 try
                 {
                     SynchronizationContext.SetSynchronizationContext(context);
-                    union.LoadUnion();
+                    target.LoadUnion();
                     context.RunUntil(() => done);
                 }
                 finally
                 {
                     SynchronizationContext.SetSynchronizationContext(old);
-                    union.LoadDataCompleted -= handler;
+                    target.LoadDataCompleted -= handler;
                 }
-                Assert.All(union, r => Assert.Equal(due, props["ReminderDue"].GetValue(r)));
-                return union.Select(r => (string)props["Subject"].GetValue(r)).ToArray();
+                Assert.All(target, r => Assert.Equal(due, props["ReminderDue"].GetValue(r)));
+                return target.Select(r => (string)props["Subject"].GetValue(r)).ToArray();
             }
-            Assert.Equal(new[] { "B1", "B2", "A1", "A2" }, Load());
-            union.Criteria = new FunctionOperator(FunctionOperatorType.Contains, new OperandProperty("Subject"), new OperandValue("2"));
-            Assert.Equal(new[] { "B2", "A2" }, Load());
+            Assert.Equal(new[] { "B1", "B2", "A1", "A2" }, Load(union));
+            var criteria = new FunctionOperator(FunctionOperatorType.Contains, new OperandProperty("Subject"), new OperandValue("2"));
+            union.Criteria = criteria;
+            Assert.Same(criteria, union.Criteria);
+            Assert.Equal(new[] { "B2", "A2" }, Load(union));
+            Assert.Null(error);
+
+            // A union with no views completes at once; a failed load completes with its error.
+            using (var empty = new ExpandViewUnion())
+                Assert.Empty(Load(empty));
+            t.Db.GetSession().ExecuteNonQuery("ALTER TABLE tblNote RENAME TO tblNoteGone");
+            Assert.Empty(Load(union));
+            Assert.NotNull(error);
         }
 
         [Fact]
