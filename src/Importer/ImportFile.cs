@@ -17,9 +17,9 @@ namespace Expand.Data.Importer
 
         /// <summary>
         /// Created lazily, so using Book after CloseBook gives a new empty workbook rather than
-        /// failing.
+        /// failing. Each new workbook gets the simple CSV value detection.
         /// </summary>
-        public Workbook Book { get { if (fBook == null) fBook = new Workbook(); return fBook; } }
+        public Workbook Book { get { if (fBook == null) { fBook = new Workbook(); fBook.Options.Import.Csv.ValueTypeDetectMode = DevExpress.XtraSpreadsheet.Import.CsvValueTypeDetectMode.Simple; } return fBook; } }
 
         public object LoadDocument(string FileName, System.IO.Stream stream, DocumentFormat Format)
         {
@@ -119,20 +119,19 @@ namespace Expand.Data.Importer
         }
 
         /// <summary>
-        /// TryParse sets d to zero on failure, so defaultValue is never actually returned. The same
-        /// applies to IntegerValue.
+        /// A blank or unreadable cell gives defaultValue. The same applies to IntegerValue.
         /// </summary>
         public decimal DecimalValue(int row, string columnName, decimal defaultValue = 0)
         {
             decimal d = defaultValue;
-            decimal.TryParse(this[row, columnName], out d);
+            if (!decimal.TryParse(this[row, columnName], out d)) d = defaultValue;
             return d;
         }
 
         public int IntegerValue(int row, string columnName, int defaultValue = 0)
         {
             int d = defaultValue;
-            int.TryParse(this[row, columnName], out d);
+            if (!int.TryParse(this[row, columnName], out d)) d = defaultValue;
             return d;
         }
 
@@ -154,18 +153,18 @@ namespace Expand.Data.Importer
             {
                 var h = Sheet[0, i].Value?.TextValue;
 
-                // If a header cell is empty, h is null and calling ToLower on it throws.
-                if ((h.ToLower() ?? "") != (Columns[i].ToLower() ?? ""))
+                // An empty header cell gives a null h, which matches no column.
+                if ((h?.ToLower() ?? "") != (Columns[i].ToLower() ?? ""))
                 {
-                    // This lookup is case-sensitive even though the position comparison above
-                    // ignores case.
-                    if (!Columns.Contains(h))
+                    // Like the position comparison above, this lookup ignores case.
+                    var known = Columns.FirstOrDefault(c => c.ToLower() == h?.ToLower());
+                    if (known == null)
                         return false;
                     else
                     {
                         // sheet in right order but different column order
-                        Columns.Remove(h);
-                        Columns.Insert(i, h);
+                        Columns.Remove(known);
+                        Columns.Insert(i, known);
                     }
                 }
             }

@@ -134,18 +134,24 @@ namespace Expand.Data.Tests
             using var db = new TestDb();
             using var session = db.Db.GetSession();
 
-            // An unknown header fails the load.
+            // An unknown or empty header fails the load.
             var headers = (string[])InvoiceHeaders.Clone();
-            headers[5] = "Unknown";
             var (importer, events, errors) = Invoice(session);
-            Assert.False(importer.LoadFiles(Workbook(new[] { headers, InvoiceLine(headers, "INV1", 1) })));
-            Assert.Contains("Invalid column headers", Assert.Single(errors));
-            Assert.False(importer.FilesLoaded);
+            foreach (var header in new[] { "Unknown", null })
+            {
+                headers[5] = header;
+                (importer, events, errors) = Invoice(session);
+                Assert.False(importer.LoadFiles(Workbook(new[] { headers, InvoiceLine(headers, "INV1", 1) })));
+                Assert.Contains("Invalid column headers", Assert.Single(errors));
+                Assert.False(importer.FilesLoaded);
+            }
 
             // A row with no invoice number is logged and skipped; a second invoice number stops the import.
             string[] Line(string invoice, int line) => InvoiceLine(InvoiceHeaders, invoice, line);
             (importer, events, errors) = Invoice(session);
             Assert.True(importer.LoadFiles(Workbook(new[] { InvoiceHeaders, Line("INV1", 1), Line(null, 2), Line("INV2", 3), Line("INV1", 4) })));
+            // Blank cells give the caller's default.
+            Assert.Equal((5m, 7), (importer.Inv.DecimalValue(1, "Price", 5m), importer.Inv.IntegerValue(1, "Contract Term", 7)));
             events.Clear();
             importer.ProcessImport();
             var logs = events.Select(e => (ImportLogTelstraInvoice)e.Log).ToList();
