@@ -6,7 +6,6 @@ using Expand.Data.Objects;
 using DevExpress.Data;
 using DevExpress.Data.Filtering;
 using Microsoft.VisualBasic;
-using Microsoft.VisualBasic.CompilerServices;
 using System.ComponentModel;
 using System.Threading;
 
@@ -276,17 +275,14 @@ namespace Expand.Data.Importer
                         p.Quantity = Inv.DecimalValue(i, cQuantity);
                         p.BaseREM = Inv.DecimalValue(i, cBaseREMMMC);
                         p.Multiplier = Inv.DecimalValue(i, cSalesIncentiveMultiplierProductFactor);
-                        // Conversions.ToDecimal and ToInteger throw on text that cannot be
-                        // converted, such as a blank cell. The exception aborts the whole import
-                        // and is caught below.
-                        p.BundleBonus = Conversions.ToDecimal(Inv[i, cBundleUpliftBonus]);
+                        p.BundleBonus = Inv.DecimalValue(i, cBundleUpliftBonus);
                         p.CommissionPayable = Inv.DecimalValue(i, cCommissionPayable);
                         p.CommissionGST = Inv.DecimalValue(i, cCommissionGST);
                         p.CommissionPayableIncGST = Inv.DecimalValue(i, cCommissionPayableinclGST);
                         p.VendorComments = Inv[i, cComments];
                         p.ContractTerm = Inv.IntegerValue(i, cContractTerm);
                         p.DaysRemainingInPriorContractOfProvisioningDate = Inv.IntegerValue(i, cDaysRemaininginPriorContactasofProvisioningDate);
-                        p.CompensationWeek = Conversions.ToInteger(Inv[i, cCompensationWeek]);
+                        p.CompensationWeek = Inv.IntegerValue(i, cCompensationWeek);
                         p.BundleServicesAdded = Inv[i, cBundleServicesAdded];
                         p.Shaped = Inv[i, cShaped];
                         p.HardwareSuppliedFlag = Inv.BooleanValue(i, cHardwareSuppliedFlag);
@@ -325,8 +321,10 @@ namespace Expand.Data.Importer
             {
                 CurrencyDataController.DisableThreadingProblemsDetection = false;
                 // The workbook is disposed after every run, whether it completes, is cancelled or
-                // fails, so LoadFiles must be called again before another import.
+                // fails, so FilesLoaded turns false and LoadFiles must be called again before
+                // another import.
                 Inv.CloseBook();
+                fFilesLoaded = false;
             }
         }
 

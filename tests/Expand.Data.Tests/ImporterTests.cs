@@ -98,8 +98,9 @@ namespace Expand.Data.Tests
             {
                 headers,
                 InvoiceLine(headers, "INV1", 1, "Commission Payable=110", "Commission Payable incl. GST=110", "Super Distributor Code=SD", "Distributor Code=D1"),
-                InvoiceLine(headers, "INV1", 2),
-                InvoiceLine(headers, "INV1", 3),
+                // A blank bonus and an unreadable week are read as 0, as the other number cells are.
+                InvoiceLine(headers, "INV1", 2, "Bundle Uplift / Bonus= "),
+                InvoiceLine(headers, "INV1", 3, "Compensation Week=n/a"),
             });
 
             foreach (var checksOnly in new[] { true, false, false })
