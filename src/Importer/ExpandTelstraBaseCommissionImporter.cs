@@ -411,18 +411,16 @@ namespace Expand.Data.Importer {
 						descriptor.StartDate = StartDate;
 					if (EndDate == null || (descriptor.EndDate != null && EndDate > descriptor.EndDate))
 						descriptor.EndDate = EndDate;
-					// int.TryParse writes 0 when it fails, so a missing or non-numeric percent
-					// ends up as 0, not the initial 100.
+					// A missing or non-numeric percent counts as 100.
 					int percent = 100;
-					int.TryParse(Cxd[i, cBaseRemAttribute6], out percent);
+					if (!int.TryParse(Cxd[i, cBaseRemAttribute6], out percent)) percent = 100;
 					// The legacy whole percent is updated only from rows that have already
 					// started. Future-dated rows only add a PaymentPercents entry.
 					if (StartDate != null && StartDate < DateTime.Now)
 						descriptor.PaymentWholePercentLegacy = percent;
 					// Only one payment percent is kept per LookupCode, and the first row seen
-					// wins. StartDate.Value throws when the start date is missing and no entry
-					// with that code exists yet.
-					if (!descriptor.PaymentPercents.Any(p => (p.LookupCode ?? "") == (lookupCode ?? "")))
+					// with a start date wins.
+					if (StartDate != null && !descriptor.PaymentPercents.Any(p => (p.LookupCode ?? "") == (lookupCode ?? "")))
 						descriptor.PaymentPercents.Add(new VendorServiceProductDescriptorPaymentPercent(StartDate.Value, percent, lookupCode));
 					newlog.Imported = true;
 				}
@@ -432,7 +430,7 @@ namespace Expand.Data.Importer {
 		}
 		void ProcessSheetBaseRem() {
 			// The threading check is switched off here and switched back on at the end of the
-			// method. On the cancel path the early return skips that reset.
+			// method, or on the cancel path before the early return.
 			DevExpress.Data.CurrencyDataController.DisableThreadingProblemsDetection = true;
 			UpdateProgress(string.Format("Processing BaseRem sheet with {0} lines", BaseRem.RowCount));
 			CurrentImportFile = BaseRem;
@@ -444,6 +442,7 @@ namespace Expand.Data.Importer {
 			for (int i = 1 + SkipBaseRemRecords; i <= loopTo; i++) {
 				if (CancelImport) {
 					UpdateProgress("Import Cancelled");
+					DevExpress.Data.CurrencyDataController.DisableThreadingProblemsDetection = false;
 					return;
 				}
 
@@ -512,10 +511,10 @@ namespace Expand.Data.Importer {
 			var LookupCode = BaseRem[i, cBaseRemLookup_Code] ?? LegacyProductCode;
 			if (string.IsNullOrEmpty(CommissionCode))
 				CommissionCode = LegacyProductCode;
-			// Matching ignores case. When c2f is set, only products whose CommissionCode ends in
-			// "C2F" can match, so the bonus row and the base row stay separate products that share
-			// one LookupCode.
-			product = CurrentProducts.FirstOrDefault(p => (p.LookupCode?.ToLower() ?? "") == (LookupCode.ToLower() ?? "") && (!c2f || p.CommissionCode.EndsWith("C2F")));
+			// Matching ignores case. The C2F pass matches only products whose CommissionCode ends in
+			// "C2F" and the base pass only the others, so the bonus row and the base row stay
+			// separate products that share one LookupCode.
+			product = CurrentProducts.FirstOrDefault(p => (p.LookupCode?.ToLower() ?? "") == (LookupCode.ToLower() ?? "") && (p.CommissionCode?.EndsWith("C2F") ?? false) == c2f);
 			
 			
 			// This check comes after the product lookup but before any product is created, so a
@@ -845,7 +844,7 @@ namespace Expand.Data.Importer {
 			for (int i = 1; i <= loopTo; i++) {
 				if (CancelImport) {
 					UpdateProgress("Import Cancelled");
-					return;
+					break;
 				}
 
 				CurrentProgress = i;
@@ -876,7 +875,7 @@ namespace Expand.Data.Importer {
 						product = new VendorServiceProduct(session);
 						// The new product is added to CurrentProducts, so later rows with the same
 						// lookup code update it instead of creating a duplicate. VAS and Rebate do
-						// not add theirs, so repeated codes there create more products.
+						// the same.
 						CurrentProducts.Add(product);
 
 						syncContext.Send((object obj) => { session.CommitChanges(); }, null);
@@ -910,8 +909,8 @@ namespace Expand.Data.Importer {
 					}
 					newlog.Imported = true;
 					// The supplier is set and the periodic commits happen only when AutoCommit is
-					// on. With AutoCommit off, a product created here is linked to the supplier
-					// only if something else sets it.
+					// on. With AutoCommit off, a product created here is still linked to the
+					// supplier by CurrentProducts.Add.
 					if (product != null && AutoCommit) {
 						product.Supplier = Supplier;
 						if (i % 50 == 0)
@@ -930,7 +929,7 @@ namespace Expand.Data.Importer {
 			for (int i = 1; i <= loopTo; i++) {
 				if (CancelImport) {
 					UpdateProgress("Import Cancelled");
-					return;
+					break;
 				}
 
 				CurrentProgress = i;
@@ -1024,7 +1023,7 @@ namespace Expand.Data.Importer {
 			for (int i = 1; i <= loopTo; i++) {
 				if (CancelImport) {
 					UpdateProgress("Import Cancelled");
-					return;
+					break;
 				}
 
 				CurrentProgress = i;
@@ -1050,6 +1049,7 @@ namespace Expand.Data.Importer {
 				} else {
 					if (product == null) {
 						product = new VendorServiceProduct(session);
+						CurrentProducts.Add(product);
 						syncContext.Send((object obj) => { session.CommitChanges(); }, null);
 						newlog.IsNewProduct = true;
 
@@ -1101,7 +1101,7 @@ namespace Expand.Data.Importer {
 			for (int i = 1; i <= loopTo; i++) {
 				if (CancelImport) {
 					UpdateProgress("Import Cancelled");
-					return;
+					break;
 				}
 
 				CurrentProgress = i;
@@ -1127,6 +1127,7 @@ namespace Expand.Data.Importer {
 				} else {
 					if (product == null) {
 						product = new VendorServiceProduct(session);
+						CurrentProducts.Add(product);
 						syncContext.Send((object obj) => { session.CommitChanges(); }, null);
 						newlog.IsNewProduct = true;
 

@@ -202,7 +202,10 @@ namespace Expand.Data.Tests
             {
                 ["XXTLS_CXD_ATTRIBUTES.csv"] = Csv(
                     C("LOOKUP_CODE=X1", "DESCRIPTION=Fibre Group", "TAG=PC1", "ENABLED_FLAG=Y", start, "ATTRIBUTE6=80"),
-                    C("LOOKUP_CODE=X9", "DESCRIPTION=Unused", "TAG=PC9", "ENABLED_FLAG=Y", start, "ATTRIBUTE6=70")),
+                    C("LOOKUP_CODE=X9", "DESCRIPTION=Unused", "TAG=PC9", "ENABLED_FLAG=Y", start, "ATTRIBUTE6=70"),
+                    // No percent counts as 100; a row with no start date adds no payment percent.
+                    C("LOOKUP_CODE=X2", "DESCRIPTION=Other", "TAG=PC2", "ENABLED_FLAG=Y", start),
+                    C("LOOKUP_CODE=X3", "DESCRIPTION=Other", "TAG=PC2", "ENABLED_FLAG=Y", "ATTRIBUTE6=50")),
                 ["XXTLS_BASE_REM.csv"] = Csv(
                     C("LOOKUP_CODE=L1", "DESCRIPTION=A4B Plan Act 1.5% Tier x Band", "TAG=V1", start, "ATTRIBUTE1=50", "ATTRIBUTE2=Voice Plans", "ATTRIBUTE8=CC1"),
                     C("LOOKUP_CODE=L2", "DESCRIPTION=TID Standalone 20M 36M W", "TAG=T1", start, "ATTRIBUTE1=20", "ATTRIBUTE2=TID"),
@@ -224,6 +227,8 @@ namespace Expand.Data.Tests
                 var supplier = new Supplier(session);
                 // An existing product of the supplier is updated by LookupCode, not added again.
                 supplier.Products.Add(new VendorServiceProduct(session) { LookupCode = "L1", CommissionCode = "CC1", Title = "Old title" });
+                // An existing C2F bonus product is not taken for the base product of its lookup code.
+                supplier.Products.Add(new VendorServiceProduct(session) { LookupCode = "L4", CommissionCode = "CD1C2F", ProductCode = "PC1" });
                 session.CommitChanges();
                 supplierId = supplier.ID;
             }
@@ -243,7 +248,7 @@ namespace Expand.Data.Tests
                 importer.ProcessProducts();
                 Assert.Empty(errors);
                 var logs = events.Select(e => e.Log).OfType<CommissionImportLog>().ToList();
-                Assert.Equal(2 + 6 + 1 + 1 + 1 + 2, logs.Count);
+                Assert.Equal(4 + 6 + 1 + 1 + 1 + 2, logs.Count);
                 Assert.Equal(new[] { "Product Type Not Supported currently", "Before Start From Date" }, logs.Where(l => l.ErrorDescription != null).Select(l => l.ErrorDescription));
                 Assert.False(logs.Single(l => l.Line == 1 && l.FileName == "BaseRem").IsNewProduct);
             }
@@ -266,6 +271,7 @@ namespace Expand.Data.Tests
                 Assert.Same(data.Descriptor, bonus.Descriptor);
                 Assert.False(data.Descriptor.IsObsolete);
                 Assert.True(session.FindObject<VendorServiceProductDescriptor>(new BinaryOperator("ProductCode", "PC9")).IsObsolete);
+                Assert.Equal(100, session.FindObject<VendorServiceProductDescriptor>(new BinaryOperator("ProductCode", "PC2")).PaymentWholePercent());
                 Assert.Equal(("NAVMAN", 5m), (products["VT1"].Group, products["VT1"].TotalBaseVendorCommission));
                 Assert.Equal(("Casual Plan", "PLAN1", 12m), (products["CT1"].Title, products["CT1"].Group, products["CT1"].TotalBaseVendorCommission));
                 Assert.Equal(("Handset MRO", true, 30m), (products["MROCODE"].Title, products["MROCODE"].IsMro, products["MROCODE"].TotalBaseVendorCommission));
@@ -273,6 +279,19 @@ namespace Expand.Data.Tests
                 Assert.Equal(("ARO 24", "ARO", "ARO", true, 45m), (aro.Title, aro.Group, aro.Data5, aro.IsAro, aro.TotalBaseVendorCommission));
                 Assert.Equal(15m, products["RT1"].TotalBaseVendorCommission);
             }
+
+            // With AutoCommit off, new VAS and Rebate products still join the supplier, and a repeated lookup code updates them.
+            files["XXTLS_BASE_REM_VAS.csv"] = Csv(C("LOOKUP_CODE=VA2", "TAG=VT2", start, "ATTRIBUTE1=6"), C("LOOKUP_CODE=VA2", "TAG=VT2", start, "ATTRIBUTE1=7"));
+            files["XXTLS_REBATE_AMOUNT.csv"] = Csv(C("LOOKUP_CODE=RB2", "TAG=RT2", start, "ATTRIBUTE1=8"), C("LOOKUP_CODE=RB2", "TAG=RT2", start, "ATTRIBUTE1=9"));
+            using (var session = db.Db.GetSession())
+            {
+                var importer = new ExpandTelstraBaseCommissionImporter(session.GetObjectByKey<Supplier>(supplierId)) { ProcessBaseRemSheet = false, ProcessCasualSheet = false, ProcessMroAroSheet = false };
+                Assert.True(importer.LoadFiles(Zip(files)));
+                importer.ProcessProducts();
+            }
+            using (var session = db.Db.GetSession())
+                Assert.Equal(new[] { 7m, 9m }, session.GetObjectByKey<Supplier>(supplierId).Products.Where(p => p.LookupCode is "VA2" or "RB2").Select(p => p.TotalBaseVendorCommission).OrderBy(c => c));
+            Assert.Equal(12, Count<VendorServiceProduct>(db));
 
             // A zip missing one of the six files fails the load.
             files.Remove("XXTLS_PPM_CASUAL.csv");
