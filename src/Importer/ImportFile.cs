@@ -52,12 +52,6 @@ namespace Expand.Data.Importer
         int fRowCount = -1;
         string fFileName;
 
-        public ImportFile()
-        {
-            // Simple detection applies when CSV files are loaded through this workbook.
-            Book.Options.Import.Csv.ValueTypeDetectMode = DevExpress.XtraSpreadsheet.Import.CsvValueTypeDetectMode.Simple;
-        }
-
         public void ResetRowCount()
         {
             fRowCount = -1;
