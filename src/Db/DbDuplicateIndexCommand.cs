@@ -18,7 +18,7 @@ namespace Expand.Data.Db
     {
 
         // Properties
-        private object CodeColumn;
+        private string CodeColumn;
         private string TableName = "";
         private string IdColumn = "";
 
@@ -32,9 +32,9 @@ namespace Expand.Data.Db
         protected override void ExecuteCommand(UnitOfWork Session)
         {
             // Rows whose id occurs more than once, ordered by id so each id's codes are grouped.
-            var ds = Upgrader.ExecuteDbCommandQuery(Session, Conversions.ToString("SELECT [" + IdColumn + "], [" + CodeColumn + "] FROM [" + TableName + "] WHERE [" + IdColumn + "] IN (SELECT [" + IdColumn + "] FROM [" + TableName + "] GROUP BY [" + IdColumn + "] HAVING COUNT([" + IdColumn + "]) > 1) ORDER BY [" + IdColumn + "]"), null);
+            var ds = Upgrader.ExecuteDbCommandQuery(Session, "SELECT [" + IdColumn + "], [" + CodeColumn + "] FROM [" + TableName + "] WHERE [" + IdColumn + "] IN (SELECT [" + IdColumn + "] FROM [" + TableName + "] GROUP BY [" + IdColumn + "] HAVING COUNT([" + IdColumn + "]) > 1) ORDER BY [" + IdColumn + "]", null);
             // Maps an id to the codes of the rows sharing it; -1 collects rows whose id is null.
-            var d = new Dictionary<int, List<string>>();
+            var codesById = new Dictionary<int, List<string>>();
             if (ds != null && ds.ResultSet != null && ds.ResultSet.Length > 0)
             {
 
@@ -42,15 +42,15 @@ namespace Expand.Data.Db
                 {
                     var id = Conversions.ToInteger(row.Values[0]);
                     var code = Conversions.ToString(row.Values[1]);
-                    if (!d.ContainsKey(id))
+                    if (!codesById.ContainsKey(id))
                     {
-                        d.Add(id, new List<string>());
+                        codesById.Add(id, new List<string>());
                     }
-                    d[id].Add(code);
+                    codesById[id].Add(code);
                 }
             }
             // Nulls
-            ds = Upgrader.ExecuteDbCommandQuery(Session, Conversions.ToString("SELECT [" + CodeColumn + "] FROM [" + TableName + "] WHERE [" + IdColumn + "] IS NULL"), null);
+            ds = Upgrader.ExecuteDbCommandQuery(Session, "SELECT [" + CodeColumn + "] FROM [" + TableName + "] WHERE [" + IdColumn + "] IS NULL", null);
             if (ds != null && ds.ResultSet != null && ds.ResultSet.Length > 0)
             {
                 foreach (SelectStatementResultRow row in ds.ResultSet[0].Rows)
@@ -59,17 +59,17 @@ namespace Expand.Data.Db
                     // every row".
                     var id = -1;
                     var code = Conversions.ToString(row.Values[0]);
-                    if (!d.ContainsKey(id))
+                    if (!codesById.ContainsKey(id))
                     {
-                        d.Add(id, new List<string>());
+                        codesById.Add(id, new List<string>());
                     }
-                    d[id].Add(code);
+                    codesById[id].Add(code);
                 }
             }
 
 
             // Nothing is written or run when there are no duplicates and no nulls.
-            if (d != null && d.Count > 0)
+            if (codesById != null && codesById.Count > 0)
             {
                 // Create batch file
                 var fnIdentityOff = Path.GetTempFileName();
@@ -88,27 +88,27 @@ namespace Expand.Data.Db
                     p0.WaitForExit();
                 }
 
-                foreach (KeyValuePair<int, List<string>> item in d)
+                foreach (KeyValuePair<int, List<string>> item in codesById)
                 {
-                    var baseId = item.Value;
+                    var codes = item.Value;
                     int offset = 0;
                     // For a duplicated id the first row keeps it and only the rest are renumbered;
                     // for nulls (key -1) every row gets a new id. Example: id 7 on codes A, B, C
                     // leaves A at 7 and moves B and C.
-                    if (item.Key >= 0 && baseId.Count > 1)
+                    if (item.Key >= 0 && codes.Count > 1)
                     {
                         offset = 1;
                     }
-                    for (int lngI = offset, loopTo = baseId.Count - 1; lngI <= loopTo; lngI++)
+                    for (int i = offset; i < codes.Count; i++)
                     {
                         // MAX is read again for each row so consecutive rows get consecutive ids;
                         // with max 100, B becomes 101 and C 102. An empty table gives 0 here, so
                         // the first new id is 1.
-                        var tStockMaxId = Conversions.ToInteger(Upgrader.ExecuteDbCommandScalar(Session, "SELECT MAX([" + IdColumn + "]) FROM [" + TableName + "]", null));
+                        var maxId = Conversions.ToInteger(Upgrader.ExecuteDbCommandScalar(Session, "SELECT MAX([" + IdColumn + "]) FROM [" + TableName + "]", null));
                         // One row is matched by its code and its duplicated (or null) id, so a row
                         // with the same code elsewhere, or a second row with this code and id, keeps
                         // its id.
-                        Upgrader.ExecuteDbCommandNonQuery(Session, Conversions.ToString("UPDATE TOP (1) [" + TableName + "] SET [" + IdColumn + "]=" + Conversions.ToString(tStockMaxId + 1) + " WHERE [" + System.Convert.ToString(CodeColumn) + "]='" + (baseId[lngI] ?? "").Replace("'", "''") + "' AND [" + IdColumn + "]" + (item.Key >= 0 ? "=" + item.Key : " IS NULL")), null);
+                        Upgrader.ExecuteDbCommandNonQuery(Session, "UPDATE TOP (1) [" + TableName + "] SET [" + IdColumn + "]=" + (maxId + 1) + " WHERE [" + CodeColumn + "]='" + (codes[i] ?? "").Replace("'", "''") + "' AND [" + IdColumn + "]" + (item.Key >= 0 ? "=" + item.Key : " IS NULL"), null);
                     }
                 }
                 var sci1 = GetSqlCmdLineForFile(connectionString, fnIdentityOn);

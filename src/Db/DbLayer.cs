@@ -238,7 +238,7 @@ namespace Expand.Data.Db
             UnitOfWork us = GetConnection();
             if (us == null)
                 return eXpandDbInitializeResultEnum.BadValue;
-            RaiseLogInfo("Current Db Version: " + Conversions.ToString(CurrentVersion));
+            RaiseLogInfo("Current Db Version: " + CurrentVersion);
             AppVersion = CommonModule.GetVersionNumber<DbLayer>();
             // Check version and see if an upgrade is required
             if (DbVersionMapper.DbVersionMax.ContainsKey(CurrentVersion))

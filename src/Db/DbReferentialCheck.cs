@@ -7,7 +7,6 @@ using System.Data;
 using System.Data.OleDb;
 using System.Linq;
 using System.Reflection;
-using Microsoft.VisualBasic.CompilerServices;
 using static Expand.Data.DatalayerHelper;
 
 namespace Expand.Data.Db
@@ -95,7 +94,7 @@ namespace Expand.Data.Db
                                     // Each row is one distinct missing key value, thanks to the
                                     // GROUP BY.
                                     dt.Load(cmd.ExecuteReader());
-                                    RaiseLogEvent((ci.ClassType != null ? ci.ClassType.Name : ci.FullName) + " - Table " + ci.TableName + " for " + mi.MappingField + " (" + Conversions.ToString(dt.Rows.Count) + " rows)");
+                                    RaiseLogEvent((ci.ClassType != null ? ci.ClassType.Name : ci.FullName) + " - Table " + ci.TableName + " for " + mi.MappingField + " (" + dt.Rows.Count + " rows)");
                                     foreach (DataRow row in dt.Rows)
                                     {
                                         // String keys are quoted with single quotes doubled; other
@@ -109,19 +108,19 @@ namespace Expand.Data.Db
                                         }
                                         catch (Exception ex)
                                         {
-                                            if (ex is OleDbException)
+                                            if (ex is OleDbException dbException)
                                             {
                                                 // This error code marks the update as refused, which
                                                 // leads to deleting the row. The flag is never
                                                 // reset, so every later row of this property is
                                                 // deleted too.
-                                                if (((OleDbException)ex).ErrorCode == -2147467259)
+                                                if (dbException.ErrorCode == -2147467259)
                                                 {
                                                     isRestricted = true;
                                                 }
-                                                else if (((OleDbException)ex).ErrorCode != -2147217865)
+                                                else if (dbException.ErrorCode != -2147217865)
                                                 {
-                                                    RaiseLogEvent(Conversions.ToString(((OleDbException)ex).ErrorCode) + " - " + ((OleDbException)ex).Message, ex);
+                                                    RaiseLogEvent(dbException.ErrorCode + " - " + dbException.Message, ex);
                                                 }
                                             }
                                             else
@@ -142,15 +141,15 @@ namespace Expand.Data.Db
                                         }
                                         catch (Exception ex)
                                         {
-                                            if (ex is OleDbException)
+                                            if (ex is OleDbException dbException)
                                             {
-                                                if (((OleDbException)ex).ErrorCode == -2147467259)
+                                                if (dbException.ErrorCode == -2147467259)
                                                 {
                                                     isRestricted = true;
                                                 }
-                                                else if (((OleDbException)ex).ErrorCode != -2147217865)
+                                                else if (dbException.ErrorCode != -2147217865)
                                                 {
-                                                    RaiseLogEvent(Conversions.ToString(((OleDbException)ex).ErrorCode) + " - " + ((OleDbException)ex).Message, ex);
+                                                    RaiseLogEvent(dbException.ErrorCode + " - " + dbException.Message, ex);
                                                 }
                                             }
                                             else
@@ -162,15 +161,15 @@ namespace Expand.Data.Db
                                 }
                                 catch (Exception ex)
                                 {
-                                    if (ex is OleDbException)
+                                    if (ex is OleDbException dbException)
                                     {
-                                        if (((OleDbException)ex).ErrorCode == -2147467259)
+                                        if (dbException.ErrorCode == -2147467259)
                                         {
                                             isRestricted = true;
                                         }
-                                        else if (((OleDbException)ex).ErrorCode != -2147217865)
+                                        else if (dbException.ErrorCode != -2147217865)
                                         {
-                                            RaiseLogEvent(Conversions.ToString(((OleDbException)ex).ErrorCode) + " - " + ((OleDbException)ex).Message, ex);
+                                            RaiseLogEvent(dbException.ErrorCode + " - " + dbException.Message, ex);
                                         }
                                     }
                                     else
