@@ -681,11 +681,10 @@ namespace Expand.Data.Db
         {
             // Creates every concrete VersionUpgradeBase subclass in that assembly and lets each
             // register its commands.
-            foreach (Type t_loopVariable in (from Type in typeof(VersionUpgradeBase).Assembly.GetTypes()
-                                             where Type.IsSubclassOf(typeof(VersionUpgradeBase))
-                                             select Type).ToList())
+            foreach (Type t in (from type in typeof(VersionUpgradeBase).Assembly.GetTypes()
+                                where type.IsSubclassOf(typeof(VersionUpgradeBase))
+                                select type).ToList())
             {
-                var t = t_loopVariable;
                 if (!t.IsAbstract)
                 {
                     var init = (VersionUpgradeBase)Activator.CreateInstance(t);

@@ -71,14 +71,14 @@ namespace Expand.Data.Db
             using (StreamWriter Writer = new StreamWriter(new FileStream(LogFile, FileMode.Append)))
             {
                 // Every value is prefixed by a comma, so each line starts with a comma.
-                for (int i = 0, loopTo = myschema.Columns.Count - 1; i <= loopTo; i++)
+                for (int i = 0; i < myschema.Columns.Count; i++)
                     Writer.Write("," + myschema.Columns[i].ColumnName);
                 Writer.WriteLine("");
 
                 // Write out rows
-                for (int i = 0, loopTo1 = myschema.Rows.Count - 1; i <= loopTo1; i++)
+                for (int i = 0; i < myschema.Rows.Count; i++)
                 {
-                    for (int j = 0, loopTo2 = myschema.Columns.Count - 1; j <= loopTo2; j++)
+                    for (int j = 0; j < myschema.Columns.Count; j++)
                         Writer.Write("," + myschema.Rows[i][j]?.ToString());
                     Writer.WriteLine("");
                 }

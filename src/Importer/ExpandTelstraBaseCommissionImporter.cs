@@ -364,7 +364,7 @@ namespace Expand.Data.Importer {
 			UpdateProgress(string.Format("Processing CXD Attributes sheet with {0} lines", Cxd.RowCount));
 			// Rows are 1-based and run to RowCount inclusive. Cancelling here only breaks out of
 			// this sheet; ProcessProducts still goes on to the later sheets.
-			for (int i = 1, loopTo = Cxd.RowCount; i <= loopTo; i++) {
+			for (int i = 1; i <= Cxd.RowCount; i++) {
 				if (CancelImport) {
 					UpdateProgress("Import Cancelled");
 					break;
@@ -435,11 +435,10 @@ namespace Expand.Data.Importer {
 			UpdateProgress(string.Format("Processing BaseRem sheet with {0} lines", BaseRem.RowCount));
 			CurrentImportFile = BaseRem;
 
-			int loopTo = BaseRem.RowCount;
 			// SkipBaseRemRecords is an offset on top of the first data row. For example, a value
 			// of 10 starts the loop at row 11. The log line number stays the sheet row, not a
 			// count from the skip.
-			for (int i = 1 + SkipBaseRemRecords; i <= loopTo; i++) {
+			for (int i = 1 + SkipBaseRemRecords; i <= BaseRem.RowCount; i++) {
 				if (CancelImport) {
 					UpdateProgress("Import Cancelled");
 					DevExpress.Data.CurrencyDataController.DisableThreadingProblemsDetection = false;
@@ -840,8 +839,7 @@ namespace Expand.Data.Importer {
 			DevExpress.Data.CurrencyDataController.DisableThreadingProblemsDetection = true;
 			UpdateProgress(string.Format("Processing Casual sheet with {0} lines", PpmCasual.RowCount));
 			CurrentImportFile = PpmCasual;
-			int loopTo = PpmCasual.RowCount;
-			for (int i = 1; i <= loopTo; i++) {
+			for (int i = 1; i <= PpmCasual.RowCount; i++) {
 				if (CancelImport) {
 					UpdateProgress("Import Cancelled");
 					break;
@@ -925,8 +923,7 @@ namespace Expand.Data.Importer {
 			DevExpress.Data.CurrencyDataController.DisableThreadingProblemsDetection = true;
 			UpdateProgress(string.Format("Processing Aro sheet with {0} lines", Mro.RowCount));
 			CurrentImportFile = Mro;
-			int loopTo = Mro.RowCount;
-			for (int i = 1; i <= loopTo; i++) {
+			for (int i = 1; i <= Mro.RowCount; i++) {
 				if (CancelImport) {
 					UpdateProgress("Import Cancelled");
 					break;
@@ -1019,8 +1016,7 @@ namespace Expand.Data.Importer {
 			DevExpress.Data.CurrencyDataController.DisableThreadingProblemsDetection = true;
 			UpdateProgress(string.Format("Processing BaseRemVas sheet with {0} lines", BaseRemVas.RowCount));
 			CurrentImportFile = BaseRemVas;
-			int loopTo = BaseRemVas.RowCount;
-			for (int i = 1; i <= loopTo; i++) {
+			for (int i = 1; i <= BaseRemVas.RowCount; i++) {
 				if (CancelImport) {
 					UpdateProgress("Import Cancelled");
 					break;
@@ -1097,8 +1093,7 @@ namespace Expand.Data.Importer {
 			DevExpress.Data.CurrencyDataController.DisableThreadingProblemsDetection = true;
 			UpdateProgress(string.Format("Processing Rebate sheet with {0} lines", Rebate.RowCount));
 			CurrentImportFile = Rebate;
-			int loopTo = Rebate.RowCount;
-			for (int i = 1; i <= loopTo; i++) {
+			for (int i = 1; i <= Rebate.RowCount; i++) {
 				if (CancelImport) {
 					UpdateProgress("Import Cancelled");
 					break;

@@ -190,7 +190,7 @@ namespace Expand.Data.Importer
             CurrencyDataController.DisableThreadingProblemsDetection = true;
             try
             {
-                for (int i = 1, loopTo = Inv.RowCount; i <= loopTo; i++)
+                for (int i = 1; i <= Inv.RowCount; i++)
                 {
                     // Cancellation is checked once per row. Rows already processed since the last
                     // commit are left uncommitted when the method returns here.

@@ -143,7 +143,7 @@ namespace Expand.Data.Importer
         /// </summary>
         public bool IsColumnsMatched()
         {
-            for (int i = 0, loopTo = Columns.Count - 1; i <= loopTo; i++)
+            for (int i = 0; i < Columns.Count; i++)
             {
                 var h = Sheet[0, i].Value?.TextValue;
 
