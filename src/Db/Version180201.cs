@@ -252,26 +252,26 @@ namespace Expand.Data.Db
             {
                 // Clears cached objects so that each batch is read fresh and memory stays bounded.
                 uow.DropIdentityMap();
-                var Matertials = new XPCollection<Material>(uow);
-                Matertials.TopReturnedObjects = AmountReturned;
-                Matertials.Sorting.Add(new SortProperty(Material.Fields.ID, SortingDirection.Ascending));
+                var materials = new XPCollection<Material>(uow);
+                materials.TopReturnedObjects = AmountReturned;
+                materials.Sorting.Add(new SortProperty(Material.Fields.ID, SortingDirection.Ascending));
 
-                CriteriaOperator cMaterial = null;
-                cMaterial = cMaterial.AddWith((Material.Fields.Part.Code == "TBS-OEM") | (Material.Fields.Part.Code == "TBS-GP Commision"), true);
+                CriteriaOperator criteria = null;
+                criteria = criteria.AddWith((Material.Fields.Part.Code == "TBS-OEM") | (Material.Fields.Part.Code == "TBS-GP Commision"), true);
                 // A line with no comment is not yet converted either.
-                cMaterial = cMaterial.AddWith(new FunctionOperator(FunctionOperatorType.IsNull, Material.Fields.Comment) | !new BinaryOperator(Material.Fields.Comment, "converted"), true);
-                Matertials.Criteria = cMaterial;
+                criteria = criteria.AddWith(new FunctionOperator(FunctionOperatorType.IsNull, Material.Fields.Comment) | !new BinaryOperator(Material.Fields.Comment, "converted"), true);
+                materials.Criteria = criteria;
 
                 var OemVsp = uow.GetTBSPTOemVendorServiceProduct();
                 var SaleVsp = uow.GetTBSPTSaleVendorServiceProduct();
-                foreach (var Material in Matertials)
+                foreach (var material in materials)
                 {
-                    var sale = Material.Sale;
+                    var sale = material.Sale;
                     // A line with no sale, or a gross profit within ±0.02 of zero, is only marked
                     // as converted. No vendor service is created for it.
-                    if (sale == null || Material.TotalGrossProfit.EqualsPlusMinus(0m, 0.02m))
+                    if (sale == null || material.TotalGrossProfit.EqualsPlusMinus(0m, 0.02m))
                     {
-                        Material.Comment = "converted";
+                        material.Comment = "converted";
                         uow.CommitChanges();
                         continue;
                     }
@@ -279,11 +279,11 @@ namespace Expand.Data.Db
                     sale.VendorServices.Add(vs);
                     vs.SubmissionDate = sale.SaleDate;
 
-                    if (Material.Part.Code == "TBS-OEM")
+                    if (material.Part.Code == "TBS-OEM")
                     {
                         vs.Product = OemVsp;
                     }
-                    else if (Material.Part.Code == "TBS-GP Commision")
+                    else if (material.Part.Code == "TBS-GP Commision")
                     {
                         vs.Product = SaleVsp;
                     }
@@ -295,29 +295,28 @@ namespace Expand.Data.Db
                     // amounts are the line's total gross profit.
                     if (sale?.Status?.IsSold == true)
                     {
-                        var VendorServiceCommission = new VendorServiceCommission(uow);
-                        vs.Commissions.Add(VendorServiceCommission);
-                        VendorServiceCommission.VendorCommissionMultiplier = 1;
-                        VendorServiceCommission.DateExpected = sale.SaleDate;
-                        VendorServiceCommission.BaseVendorCommission = Material.TotalGrossProfit;
-                        VendorServiceCommission.BaseSaleCommission = Material.TotalGrossProfit;
+                        var commission = new VendorServiceCommission(uow);
+                        vs.Commissions.Add(commission);
+                        commission.VendorCommissionMultiplier = 1;
+                        commission.DateExpected = sale.SaleDate;
+                        commission.BaseVendorCommission = material.TotalGrossProfit;
+                        commission.BaseSaleCommission = material.TotalGrossProfit;
                         vs.SaleCommissionMultiplier = 1;
-                        VendorServiceCommission.UpdateCommissions(false);
-                        var _ = sale?.Status?.ID;
+                        commission.UpdateCommissions(false);
                     }
-                    Material.Comment = "converted";
+                    material.Comment = "converted";
                     // Setting the quantity to zero stops the material from still counting
                     // alongside the new vendor service.
-                    Material.Quantity = 0;
+                    material.Quantity = 0;
                     uow.CommitChanges();
                 }
                 // A batch smaller than 1000 means nothing is left to read. For example, 2300 lines
                 // are read as 1000, 1000 and then 300.
-                if (Matertials.Count < Matertials.TopReturnedObjects)
+                if (materials.Count < materials.TopReturnedObjects)
                 {
                     LastIteration = true;
                 }
-                TotalProcessedObjects += Matertials.Count;
+                TotalProcessedObjects += materials.Count;
             } while (LastIteration == false);
         }
         static void UpgradeSaleDealerAssignments(UnitOfWork uow)
