@@ -59,7 +59,7 @@ namespace Expand.Data
                             // swallowed and the disconnect still goes ahead.
                             try
                             {
-                                User user = session.GetObjectByKey<Objects.User>(existing.UserId);
+                                User user = session.GetObjectByKey<User>(existing.UserId);
                                 if (user != null)
                                 {
                                     audit.LinkID = user.ID.ToString();
@@ -102,9 +102,7 @@ namespace Expand.Data
         /// </summary>
         public static AuthenticateUserResult AuthenticateUser(UnitOfWork Session, string Username, string Password)
         {
-            string UserHardwareId = null;
-            int UserSessionId = -1;
-            return AuthenticateUser(Session, Username, Password, UserHardwareId, UserSessionId);
+            return AuthenticateUser(Session, Username, Password, UserHardwareId: null, UserSessionId: -1);
         }
         public static AuthenticateUserResult AuthenticateUser(UnitOfWork Session, string Username, string Password, string UserHardwareId, int UserSessionId)
         {
@@ -322,7 +320,7 @@ namespace Expand.Data
             }
             else
             {
-                return new Expand.Data.Objects.UserSession(Session)
+                return new UserSession(Session)
                 {
                     ConnectionKey = UserHardwareId + "|" + UserSessionId,
                     Username = User.Username,

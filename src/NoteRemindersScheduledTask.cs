@@ -34,7 +34,7 @@ namespace Expand.Data
                     db.RaiseLogInfo("Running NoteReminders Scheduled Task");
                     using (ExpandSession Session = db.GetSession())
                     {
-                        foreach (User User in new XPCollection<User>(Session))
+                        foreach (User user in new XPCollection<User>(Session))
                         {
                         }
                     }

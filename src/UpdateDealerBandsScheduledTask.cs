@@ -32,9 +32,9 @@ namespace Expand.Data
                     db.RaiseLogInfo("Running UpdateDealerBands Scheduled Task");
                     using (ExpandSession Session = db.GetSession())
                     {
-                        foreach (Dealer Dealer in new XPCollection<Dealer>(Session))
+                        foreach (Dealer dealer in new XPCollection<Dealer>(Session))
                         {
-                            Dealer.UpdateMultipliers();
+                            dealer.UpdateMultipliers();
                             // Committing after each dealer keeps earlier updates if a later dealer
                             // throws.
                             Session.CommitChanges();

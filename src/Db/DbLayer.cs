@@ -89,7 +89,7 @@ namespace Expand.Data.Db
                 // against a fresh datastore.
                 if (fDataLayer == null)
                 {
-                    fDataLayer = Expand.Data.DatalayerHelper.GetDataLayer(Datastore, DataObjectDictionary);
+                    fDataLayer = DatalayerHelper.GetDataLayer(Datastore, DataObjectDictionary);
                     using (UnitOfWork us = new UnitOfWork(fDataLayer))
                     {
                         if (fUpdateSchema)
@@ -169,12 +169,12 @@ namespace Expand.Data.Db
 
         public AuthenticateUserResult AuthenticateUser(string Username, string Password)
         {
-            return AuthHelper.AuthenticateUser((UnitOfWork)GetSession(), Username, Password);
+            return AuthHelper.AuthenticateUser(GetSession(), Username, Password);
         }
 
         public AuthenticateUserResult AuthenticateUser(string Username, string Password, string UserHardwareId, int UserSessionId)
         {
-            return AuthHelper.AuthenticateUser((UnitOfWork)GetSession(), Username, Password, UserHardwareId, UserSessionId);
+            return AuthHelper.AuthenticateUser(GetSession(), Username, Password, UserHardwareId, UserSessionId);
         }
 
         public AuthenticateUserResult DisconnectUser(string username, string UserHardwareId, int UserSessionId)
@@ -212,7 +212,7 @@ namespace Expand.Data.Db
         /// Gets a Dal session with to run data queries
         /// </summary>
         /// <returns></returns>
-        public Expand.Data.ExpandSession GetSession()
+        public ExpandSession GetSession()
         {
             return GetSession(-1);
         }
@@ -221,7 +221,7 @@ namespace Expand.Data.Db
         /// Gets a Dal session with to run data queries
         /// </summary>
         /// <returns></returns>
-        public Expand.Data.ExpandSession GetSession(int UserId)
+        public ExpandSession GetSession(int UserId)
         {
             return new ExpandSession(UserId, DataLayer);
         }
@@ -465,8 +465,7 @@ namespace Expand.Data.Db
 
         internal int GetDbVersion(UnitOfWork Session)
         {
-            bool Beta = false;
-            return GetDbVersion(Session, Beta);
+            return GetDbVersion(Session, Beta: false);
         }
 
         /// <summary>
@@ -572,7 +571,7 @@ namespace Expand.Data.Db
         private UnitOfWork GetConnection()
         {
             int Tries = 0;
-            AutoCreateOption st = AutoCreateOption.None;
+            AutoCreateOption autoCreateOption = AutoCreateOption.None;
             UnitOfWork us = null;
             while (Tries <= 3)
             {
@@ -580,16 +579,16 @@ namespace Expand.Data.Db
                 try
                 {
                     // Open a connection
-                    IDataLayer DL;
-                    if (st == AutoCreateOption.DatabaseAndSchema)
+                    IDataLayer dataLayer;
+                    if (autoCreateOption == AutoCreateOption.DatabaseAndSchema)
                     {
-                        DL = DataLayer;
+                        dataLayer = DataLayer;
                     }
                     else
                     {
-                        DL = new DevExpress.Xpo.SimpleDataLayer(GetDatastore(st));
+                        dataLayer = new SimpleDataLayer(GetDatastore(autoCreateOption));
                     }
-                    us = new UnitOfWork(DL);
+                    us = new UnitOfWork(dataLayer);
                     // The empty transaction makes the connection open now, so connection errors
                     // surface in this try block.
                     us.BeginTransaction();
@@ -620,7 +619,7 @@ namespace Expand.Data.Db
 
                         case 4060: // Cannot open database {0} requested by the login, may not exist
                             {
-                                st = AutoCreateOption.DatabaseAndSchema;
+                                autoCreateOption = AutoCreateOption.DatabaseAndSchema;
                                 break;
                             }
 
@@ -651,7 +650,7 @@ namespace Expand.Data.Db
                 catch (DevExpress.Xpo.DB.Exceptions.SchemaCorrectionNeededException x)
                 {
                     // Create the DB
-                    st = AutoCreateOption.DatabaseAndSchema;
+                    autoCreateOption = AutoCreateOption.DatabaseAndSchema;
                     continue;
                 }
                 catch (DevExpress.Xpo.DB.Exceptions.UnableToCreateDBObjectException ex)
@@ -714,12 +713,12 @@ namespace Expand.Data.Db
             fLastException = Ex;
         }
         // ISessionCreator
-        Expand.Data.ExpandSession Expand.Data.ISessionCreator.CreateSession()
+        ExpandSession ISessionCreator.CreateSession()
         {
             return this.GetSession();
         }
 
-        Expand.Data.ExpandSession Expand.Data.ISessionCreator.CreateSession(int UserId)
+        ExpandSession ISessionCreator.CreateSession(int UserId)
         {
             return this.GetSession(UserId);
         }

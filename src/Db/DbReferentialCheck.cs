@@ -48,10 +48,9 @@ namespace Expand.Data.Db
                 if (ci.FindAttributeInfo(typeof(ExcludeFromReferentialCheck)) != null)
                     continue;
                 {
-                    var withBlock = tbl_tables;
                     // Skips classes whose table is missing from the database schema.
-                    withBlock.DefaultView.RowFilter = "TABLE_NAME = '" + ((XPClassInfo)item).TableName + "'";
-                    if (ci.IsPersistent & withBlock.DefaultView.Count > 0)
+                    tbl_tables.DefaultView.RowFilter = "TABLE_NAME = '" + ci.TableName + "'";
+                    if (ci.IsPersistent & tbl_tables.DefaultView.Count > 0)
                     {
                         foreach (XPMemberInfo mi in ci.ObjectProperties)
                         {
@@ -65,19 +64,19 @@ namespace Expand.Data.Db
                                 if (ci.TableMapType == MapInheritanceType.ParentTable)
                                 {
                                     cmd.CommandText = string.Format("SELECT OID FROM XPObjectType WHERE TypeName='{0}'", ci.ClassType.FullName);
-                                    object ot = cmd.ExecuteScalar();
+                                    object objectType = cmd.ExecuteScalar();
 
                                     // Direct children of BaseObject also include rows with no
                                     // ObjectType.
                                     if (ci.BaseClass.ClassType == typeof(BaseObject))
                                     {
                                         cmd.CommandText = string.Format("SELECT [t0].[{0}] FROM [{1}] AS [t0] LEFT JOIN [{2}] AS [t1] ON [t0].[{0}]=[t1].[{3}] WHERE ([t0].ObjectType={4} OR [t0].ObjectType IS NULL) AND [t1].[{3}] IS NULL AND NOT [t0].[{0}] IS NULL GROUP BY [t0].[{0}];",
-                                            new object[] { mi.MappingField, ci.TableName, mi.ReferenceType.TableName, mi.ReferenceType.KeyProperty.MappingField, ot });
+                                            new object[] { mi.MappingField, ci.TableName, mi.ReferenceType.TableName, mi.ReferenceType.KeyProperty.MappingField, objectType });
                                     }
                                     else
                                     {
                                         cmd.CommandText = string.Format("SELECT [t0].[{0}] FROM [{1}] AS [t0] LEFT JOIN [{2}] AS [t1] ON [t0].[{0}]=[t1].[{3}] WHERE [t0].ObjectType={4} AND [t1].[{3}] IS NULL AND NOT [t0].[{0}] IS NULL GROUP BY [t0].[{0}];",
-                                            new object[] { mi.MappingField, ci.TableName, mi.ReferenceType.TableName, mi.ReferenceType.KeyProperty.MappingField, ot });
+                                            new object[] { mi.MappingField, ci.TableName, mi.ReferenceType.TableName, mi.ReferenceType.KeyProperty.MappingField, objectType });
                                     }
                                 }
                                 else

@@ -35,32 +35,20 @@ namespace Expand.Data.Db
             Open();
             // Both schema tables are read on one connection use, before the loop starts opening
             // the connection again for each class.
-            DataTable rs2 = cn.GetSchema("ForeignKeys");
-            DataTable rs = cn.GetSchema("Tables");
+            DataTable foreignKeys = cn.GetSchema("ForeignKeys");
+            DataTable tables = cn.GetSchema("Tables");
             Close();
             if (LogResults)
             {
-                LogDataTable(rs, LogFile);
-                LogDataTable(rs2, LogFile);
+                LogDataTable(tables, LogFile);
+                LogDataTable(foreignKeys, LogFile);
             }
 
             // Loop each entity in the database, but only if its in the xpo dictionary
-            var decimalTypes = new List<Type>();
-            // ReSharper disable once UseObjectOrCollectionInitializer
-            decimalTypes.Add(typeof(int));
-            // ReSharper disable once UseObjectOrCollectionInitializer
-            decimalTypes.Add(typeof(short));
-            // ReSharper disable once UseObjectOrCollectionInitializer
-            decimalTypes.Add(typeof(decimal));
-            // ReSharper disable once UseObjectOrCollectionInitializer
-            decimalTypes.Add(typeof(double));
-            // ReSharper disable once UseObjectOrCollectionInitializer
-            decimalTypes.Add(typeof(float));
-
             foreach (XPClassInfo entity in xpDictionary.Classes)
-                if (((XPTypeInfo)entity).IsPersistent)
+                if (entity.IsPersistent)
                 {
-                    rs.DefaultView.RowFilter = "TABLE_NAME = '" + entity.TableName + "'";
+                    tables.DefaultView.RowFilter = "TABLE_NAME = '" + entity.TableName + "'";
 
                     Open();
                     // The restriction array is catalog, owner, table, so this returns the columns
@@ -69,7 +57,7 @@ namespace Expand.Data.Db
                     Close();
                     // Classes with no table in the database are skipped, so the step never alters
                     // a table that does not exist.
-                    if (rs.DefaultView.Count > 0)
+                    if (tables.DefaultView.Count > 0)
                         foreach (XPMemberInfo m in entity.ObjectProperties)
                         {
                             columns.DefaultView.RowFilter = "COLUMN_NAME = '" + m.MappingField + "'";

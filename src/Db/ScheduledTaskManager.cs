@@ -34,15 +34,15 @@ namespace Expand.Data.Db
         /// </summary>
         private async void MainTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            foreach (var st in ScheduledTasks)
+            foreach (var task in ScheduledTasks)
             {
                 try
                 {
-                    await st.Run(AttachedDbLayer, false);
+                    await task.Run(AttachedDbLayer, false);
                 }
                 catch (Exception ex)
                 {
-                    AttachedDbLayer.RaiseLogInfo("Error with ScheduledTask " + st.GetType().Name + " - " + ex.ToFullMessage());
+                    AttachedDbLayer.RaiseLogInfo("Error with ScheduledTask " + task.GetType().Name + " - " + ex.ToFullMessage());
                 }
             }
             // This is set only after every task in the pass has finished.
@@ -73,17 +73,17 @@ namespace Expand.Data.Db
         {
             // A type is included only if it names IDbLayerScheduledTask among its own interfaces.
             // Each type needs a public parameterless constructor for Activator.CreateInstance.
-            foreach (var Type in typeof(ScheduledTaskManager).Assembly.GetTypes().Where((Type => typeof(IDbLayerScheduledTask).IsAssignableFrom(Type) && Type.GetInterfaces().Contains(typeof(IDbLayerScheduledTask)))).ToList())
+            foreach (var type in typeof(ScheduledTaskManager).Assembly.GetTypes().Where(t => typeof(IDbLayerScheduledTask).IsAssignableFrom(t) && t.GetInterfaces().Contains(typeof(IDbLayerScheduledTask))).ToList())
             {
                 try
                 {
                     // If a type fails to construct, the error is logged and that type is skipped,
                     // so the other tasks still load.
-                    ScheduledTasks.Add((IDbLayerScheduledTask)Activator.CreateInstance(Type));
+                    ScheduledTasks.Add((IDbLayerScheduledTask)Activator.CreateInstance(type));
                 }
                 catch (Exception ex)
                 {
-                    AttachedDbLayer.RaiseLogInfo("Error with ScheduledTask type " + Type.Name + " - " + ex.ToFullMessage());
+                    AttachedDbLayer.RaiseLogInfo("Error with ScheduledTask type " + type.Name + " - " + ex.ToFullMessage());
                 }
             }
         }

@@ -28,7 +28,7 @@ namespace Expand.Data.Db.ObjectUpgrader
             if (s == null)
                 return false;
 
-            var vp = (VendorServiceProduct)null;
+            VendorServiceProduct vp = null;
 
             // A product and a commission are looked up only when plan, call spend and term are all
             // set. Otherwise vp stays null and the service has no product.
