@@ -22,7 +22,7 @@ namespace Expand.Data.Db
         protected override void
         ExecuteCommand(UnitOfWork Session)
         {
-            if ((Command != null))
+            if (Command != null)
                 Command(Session);
         }
     }

@@ -39,7 +39,7 @@ namespace Expand.Data.Db
         {
             ClassInfo = Session.GetClassInfo<T>();
             // Lookup underlying database field, cannot use aliases
-            if ((LegacyField is not null))
+            if (LegacyField is not null)
             {
                 LegacyFieldMember = ClassInfo.GetMember(LegacyField.PropertyName);
                 // An aliased member has no column of its own, so its PersistentAlias expression is
@@ -47,7 +47,7 @@ namespace Expand.Data.Db
                 if (LegacyFieldMember.IsAliased)
                 {
                     PersistentAliasAttribute Attribute = (PersistentAliasAttribute)LegacyFieldMember.GetAttributeInfo(typeof(PersistentAliasAttribute));
-                    if ((Attribute != null))
+                    if (Attribute != null)
                         LegacyFieldMember = ClassInfo.GetMember(Attribute.AliasExpression);
                 }
             }
@@ -58,14 +58,14 @@ namespace Expand.Data.Db
             sqlcmd += "SET ObjectType=" + Session.GetObjectType(ClassInfo).Oid + " ";
             sqlcmd += "WHERE ObjectType IS NULL";
             // When LegacyField is null, every row with a NULL ObjectType is updated.
-            if ((LegacyFieldMember != null))
+            if (LegacyFieldMember != null)
             {
                 sqlcmd += " AND " + LegacyFieldMember.MappingField + "=";
                 // Only string and int values are written. A string has its quotes doubled. Any
                 // other type leaves "=" with nothing after it.
-                if ((LegacyValue is string))
+                if (LegacyValue is string)
                     sqlcmd += "'" + ((string)LegacyValue).Replace("'", "''") + "'";
-                else if ((LegacyValue is int))
+                else if (LegacyValue is int)
                     sqlcmd += LegacyValue;
             }
             Upgrader.ExecuteDbCommandNonQuery(Session, sqlcmd, HandleException);

@@ -249,7 +249,7 @@ namespace Expand.Data.Db
                     result = eXpandDbInitializeResultEnum.DbUpgradeRequired;
                 }
             }
-            else if ((CurrentVersion == 0)) // Cannot connect to DB
+            else if (CurrentVersion == 0) // Cannot connect to DB
             {
                 RaiseLogInfo("Contact your system administrator, Db Version = 0");
                 us.Dispose();

@@ -94,13 +94,13 @@ namespace Expand.Data.Db
         /// which sorts after priority 0 at any build below 1000000. Builds of 1000000 or more would
         /// overlap the next priority.
         /// </summary>
-        public int Weight => Convert.ToInt32(Priority * 1000000) + Build;
+        public int Weight => Priority * 1000000 + Build;
 
         public int CompareTo(object obj)
         {
-            if ((obj is DbUpgradeBaseCommand))
+            if (obj is DbUpgradeBaseCommand command)
             {
-                return Weight.CompareTo(((DbUpgradeBaseCommand)obj).Weight);
+                return Weight.CompareTo(command.Weight);
             }
 
             // Objects of other types compare as equal.

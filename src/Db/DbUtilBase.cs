@@ -57,7 +57,7 @@ namespace Expand.Data.Db
             get
             {
                 // A null or empty value falls back to the default log path.
-                if ((_logFile == null | string.IsNullOrEmpty(_logFile)))
+                if (string.IsNullOrEmpty(_logFile))
                     return "c:\\dbutil.log";
                 else
                     return _logFile;
@@ -97,13 +97,13 @@ namespace Expand.Data.Db
         protected internal void Open()
         {
             // Automatically close a connection we opened if it has been in use more than 20 times 
-            if ((ConnectionUseCounter > 20 | cn == null))
+            if (ConnectionUseCounter > 20 | cn == null)
             {
-                if ((cmd != null))
+                if (cmd != null)
                     cmd.Dispose();
-                if ((cn != null))
+                if (cn != null)
                     Close();
-                if ((cn != null))
+                if (cn != null)
                     cn.Dispose();
 
                 // With no username, the shorter GetConnectionString overload is used. The XPO

@@ -29,24 +29,24 @@ namespace Expand.Data.Db
             Db.AddPreCommand(110300, 1, new DbBasicUpgradeCommand("ALTER TABLE tblSalesType DROP CONSTRAINT FK_tblSalesType_SaleJobVendor", ex => true));
 
             // fix non-standard indexes
-            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX iPart_tblMobPhoneSerial ON tblMobPhoneSerial", ex => ex.Message.Contains("Cannot drop the index")));
+            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX iPart_tblMobPhoneSerial ON tblMobPhoneSerial", ex => ex.Message.Contains(DbLayer.STR_NoSuchIndex)));
             // Only the "Cannot drop the index" error is passed over here, so any other failure
             // still stops the upgrade.
-            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX iParts_tblkCostCodesCategoryLinks ON tblkCostCodesCategoryLinks", ex => ex.Message.Contains("Cannot drop the index")));
-            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX iSupercededBy_tblkCostCodes ON tblkCostCodes", ex => ex.Message.Contains("Cannot drop the index")));
-            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX iPart_tblkCostCodesBarcodes ON tblkCostCodesBarcodes", ex => ex.Message.Contains("Cannot drop the index")));
-            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX iSaleJobVendor_tblSalesType ON tblSalesType", ex => ex.Message.Contains("Cannot drop the index")));
-            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX tblUsers_PostCode ON tblUsers", ex => ex.Message.Contains("Cannot drop the index")));
-            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX iPostCode_tblUsers ON tblUsers", ex => ex.Message.Contains("Cannot drop the index")));
-            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX tblUsers_MailingPostCode ON tblUsers", ex => ex.Message.Contains("Cannot drop the index")));
-            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX iMailingPostCode_tblUsers ON tblUsers", ex => ex.Message.Contains("Cannot drop the index")));
-            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX tblClientData_PostCode ON tblClientData", ex => ex.Message.Contains("Cannot drop the index")));
-            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX iPostCode_tblClientData ON tblClientData", ex => ex.Message.Contains("Cannot drop the index")));
-            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX tblClientData_Billing_PostCode ON tblClientData", ex => ex.Message.Contains("Cannot drop the index")));
-            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX iBilling_PostCode_tblClientData ON tblClientData", ex => ex.Message.Contains("Cannot drop the index")));
-            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX tblSuburb_PostCode ON tblSuburb", ex => ex.Message.Contains("Cannot drop the index")));
-            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX iPostCode_tblSuburb ON tblSuburb", ex => ex.Message.Contains("Cannot drop the index")));
-            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX tblkCostCodes_SeqNum ON tblkCostCodes", ex => ex.Message.Contains("Cannot drop the index")));
+            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX iParts_tblkCostCodesCategoryLinks ON tblkCostCodesCategoryLinks", ex => ex.Message.Contains(DbLayer.STR_NoSuchIndex)));
+            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX iSupercededBy_tblkCostCodes ON tblkCostCodes", ex => ex.Message.Contains(DbLayer.STR_NoSuchIndex)));
+            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX iPart_tblkCostCodesBarcodes ON tblkCostCodesBarcodes", ex => ex.Message.Contains(DbLayer.STR_NoSuchIndex)));
+            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX iSaleJobVendor_tblSalesType ON tblSalesType", ex => ex.Message.Contains(DbLayer.STR_NoSuchIndex)));
+            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX tblUsers_PostCode ON tblUsers", ex => ex.Message.Contains(DbLayer.STR_NoSuchIndex)));
+            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX iPostCode_tblUsers ON tblUsers", ex => ex.Message.Contains(DbLayer.STR_NoSuchIndex)));
+            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX tblUsers_MailingPostCode ON tblUsers", ex => ex.Message.Contains(DbLayer.STR_NoSuchIndex)));
+            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX iMailingPostCode_tblUsers ON tblUsers", ex => ex.Message.Contains(DbLayer.STR_NoSuchIndex)));
+            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX tblClientData_PostCode ON tblClientData", ex => ex.Message.Contains(DbLayer.STR_NoSuchIndex)));
+            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX iPostCode_tblClientData ON tblClientData", ex => ex.Message.Contains(DbLayer.STR_NoSuchIndex)));
+            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX tblClientData_Billing_PostCode ON tblClientData", ex => ex.Message.Contains(DbLayer.STR_NoSuchIndex)));
+            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX iBilling_PostCode_tblClientData ON tblClientData", ex => ex.Message.Contains(DbLayer.STR_NoSuchIndex)));
+            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX tblSuburb_PostCode ON tblSuburb", ex => ex.Message.Contains(DbLayer.STR_NoSuchIndex)));
+            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX iPostCode_tblSuburb ON tblSuburb", ex => ex.Message.Contains(DbLayer.STR_NoSuchIndex)));
+            Db.AddPreCommand(110300, 2, new DbBasicUpgradeCommand("DROP INDEX tblkCostCodes_SeqNum ON tblkCostCodes", ex => ex.Message.Contains(DbLayer.STR_NoSuchIndex)));
 
 
             // fix object types

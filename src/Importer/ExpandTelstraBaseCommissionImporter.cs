@@ -399,7 +399,7 @@ namespace Expand.Data.Importer {
 					// A descriptor counts as enabled only when the flag is exactly "Y". Any other
 					// value, including empty or lower-case "y", marks it obsolete. This is set on
 					// every row, so the last row for a product code decides.
-					descriptor.IsObsolete = (Cxd[i, cBaseRemEnabled_Flag] ?? "") == "Y" ? false : true;
+					descriptor.IsObsolete = Cxd[i, cBaseRemEnabled_Flag] == "Y" ? false : true;
 					DateTime? StartDate = null;
 					DateTime? EndDate = null;
 					StartDate = Cxd.DateValue(i, cCxdStart_Date_Active);
@@ -596,27 +596,27 @@ namespace Expand.Data.Importer {
 						product.Data2 = datum[1];
 						product.Data3 = datum[2];
 						product.Data4 = datum[3];
-						if ((product.Data4  ?? "") == "N")
+						if (product.Data4 == "N")
 							product.Data4 = "New";
-						else if ((product.Data4 ?? "") == "W")
+						else if (product.Data4 == "W")
 							product.Data4 = "Winback";
 					} else if (product.Title.StartsWith("TID Standalone")) {
 						product.Group = "TID Standalone";
 						product.Data1 = datum[2];
 						// Unlimited titles have one extra word, so every later field moves one
 						// place to the right. Data2 joins two words only in that case.
-						product.Data2 = datum[3] + ((datum[2] ?? "") == "Unlimited" ? datum[4] : "");
-						product.Data3 = (datum[2] ?? "") == "Unlimited" ? datum[5] : datum[4];
-						if ((product.Data3 ?? "") == "N")
+						product.Data2 = datum[3] + (datum[2] == "Unlimited" ? datum[4] : "");
+						product.Data3 = datum[2] == "Unlimited" ? datum[5] : datum[4];
+						if (product.Data3 == "N")
 							product.Data3 = "New";
-						else if ((product.Data3 ?? "") == "W")
+						else if (product.Data3 == "W")
 							product.Data3 = "Winback";
 
 					} else if (product.Title.StartsWith("Eth")) {
 						product.Group = "TID Ethernet 2017";
 						if (product.Title.EndsWith("SP"))
 							product.Group += " SP";
-						if ((datum[1] ?? "") == "Lite")
+						if (datum[1] == "Lite")
 							product.Group = "TID Ethernet Lite 2017";
 						product.Data1 = datum[1];
 						product.Data2 = datum[3];
@@ -637,9 +637,9 @@ namespace Expand.Data.Importer {
 								break;
 						}
 						product.Data5 = datum[6];
-						if ((product.Data5 ?? "") == "N")
+						if (product.Data5 == "N")
 							product.Data5 = "New";
-						else if ((product.Data5 ?? "") == "W")
+						else if (product.Data5 == "W")
 							product.Data5 = "Winback";
 
 					} else if (product.Title.StartsWith("TID Ethernet Single Uplink Premium")) {
@@ -655,7 +655,7 @@ namespace Expand.Data.Importer {
 						product.Data2 = datum[5];
 						product.Data3 = datum[6];
 						product.Data4 = datum[7] + " " + datum[8];
-						product.Data5 = (datum[9] ?? "") == "W" ? "Winback" : "New";
+						product.Data5 = datum[9] == "W" ? "Winback" : "New";
 					} else if (product.Title.Contains("Mrk Promo")) {
 						product.Group = "TID Ethernet 2018 Mrk Promo";
 						product.Data1 = datum[1];
@@ -664,7 +664,7 @@ namespace Expand.Data.Importer {
 						// Both "Zone" and "Z" prefixes are stripped, so for example "Z3" and
 						// "Zone3" both become "Zone 3".
 						product.Data4 = "Zone " + datum[5].Replace("Zone", "").Replace("Z", "");
-						product.Data5 = (datum[9] ?? "") == "W" ? "Winback" : "New";
+						product.Data5 = datum[9] == "W" ? "Winback" : "New";
 					} else { 
 						product.Group = "TID Ethernet 2018";
 						if (datum[7].EndsWith("-AC"))
@@ -673,7 +673,7 @@ namespace Expand.Data.Importer {
 						product.Data2 = datum[4];
 						product.Data3 = datum[5];
 						product.Data4 = datum[6] + " " + datum[7].Replace("-AC", "");
-						product.Data5 = (datum[8] ?? "") == "W" ? "Winback" : "New";
+						product.Data5 = datum[8] == "W" ? "Winback" : "New";
 					}
 					break;
 				case "TBB":
@@ -691,7 +691,7 @@ namespace Expand.Data.Importer {
 					product.Data5 = "Plan";
 					break;
 				case "IAAS":
-					if ((product.Title ?? "") == "Professional Service - Managed Service" | (product.Title ?? "") == "Professional Service - Private Cloud")
+					if (product.Title == "Professional Service - Managed Service" | product.Title == "Professional Service - Private Cloud")
 						product.Title = product.Title + " " + BaseRem[i, cBaseRemAttribute1];
 					Dontimport = true;
 					break;
@@ -798,7 +798,7 @@ namespace Expand.Data.Importer {
 			// bonus product. That pass uses ATTRIBUTE10 as the commission, and the same log entry
 			// is reused.
 			if (!c2f ) { 
-				if ((ProductType ?? "") == "Complex Data" && BaseRem.DecimalValue(i, cBaseRemAttribute10) > 0)
+				if (ProductType == "Complex Data" && BaseRem.DecimalValue(i, cBaseRemAttribute10) > 0)
 					ProcessBaseRemRecord(BaseRem, i, newlog, c2f: true);
 			}
 		}
@@ -948,7 +948,7 @@ namespace Expand.Data.Importer {
 				string Type = Mro[i, cBaseRemAttribute3];
 				// Rows whose ATTRIBUTE3 is not ARO, APRO or MRO are skipped with no log outcome.
 				// They never reach the StartDate check.
-				if ((Type ?? "") != "ARO" & (Type ?? "") != "APRO" & (Type ?? "") != "MRO")
+				if (Type != "ARO" & Type != "APRO" & Type != "MRO")
 					continue;
 				VendorServiceProduct product = CurrentProducts.FirstOrDefault(p => (p.LookupCode?.ToLower() ?? "") == (LookupCode.ToLower() ?? ""));
 
@@ -1067,7 +1067,7 @@ namespace Expand.Data.Importer {
 					product.Data1 = BaseRemVas[i, cBaseRemVasAttribute3];
 					product.Data5 = BaseRemVas[i, cBaseRemVasAttribute14];
 					// A "NAVMAN" ATTRIBUTE14 overrides the group taken from ATTRIBUTE2.
-					if ((BaseRemVas[i, cBaseRemVasAttribute14] ?? "") == "NAVMAN")
+					if (BaseRemVas[i, cBaseRemVasAttribute14] == "NAVMAN")
 						product.Group = "NAVMAN";
 					product.TotalBaseVendorCommission = BaseRemVas.DecimalValue(i, cBaseRemVasAttribute1);
 					product.TotalBaseSaleCommission = product.TotalBaseVendorCommission;

@@ -134,7 +134,7 @@ namespace Expand.Data.Importer
             var s = this[row, columnName]?.ToLower();
             // Only "y", "x" and "true", compared case-insensitively, count as true. Blank or any
             // other text is false.
-            return (s ?? "") == "y" || (s ?? "") == "x" || (s ?? "") == "true";
+            return s == "y" || s == "x" || s == "true";
         }
 
         /// <summary>
