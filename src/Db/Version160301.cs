@@ -25,7 +25,6 @@ namespace Expand.Data.Db
                     (uow) =>
                     {
                         int i = 0;
-                        var lastProgress = 1;
                         foreach (Sale s in new XPCollection<Sale>(uow))
                         {
                             i += 1;
@@ -36,8 +35,6 @@ namespace Expand.Data.Db
                                 uow.CommitChanges();
                                 i = 0;
                             }
-
-                            lastProgress += 1;
                         }
 
                         uow.CommitChanges();

@@ -245,7 +245,6 @@ namespace Expand.Data.Db
         /// </summary>
         static void UpgradeTBSPTMaterialToVendorServices(UnitOfWork uow)
         {
-            int TotalProcessedObjects = 0;
             const int AmountReturned = 1000;
             bool LastIteration = false;
             do
@@ -316,12 +315,10 @@ namespace Expand.Data.Db
                 {
                     LastIteration = true;
                 }
-                TotalProcessedObjects += materials.Count;
             } while (LastIteration == false);
         }
         static void UpgradeSaleDealerAssignments(UnitOfWork uow)
         {
-            int TotalProcessedObjects = 0;
             const int AmountReturned = 1000;
             bool LastIteration = false;
             do
@@ -341,7 +338,6 @@ namespace Expand.Data.Db
                 {
                     LastIteration = true;
                 }
-                TotalProcessedObjects += Sales.Count;
             } while (LastIteration == false);
         }
     }

@@ -14,7 +14,6 @@ using DevExpress.Spreadsheet;
 using Expand;
 using System.Data.SqlClient;
 using DevExpress.Xpo.DB;
-using File = System.IO.File;
 
 namespace Expand.Data.Importer {
 	public class ExpandTelstraBaseCommissionImporter : INotifyPropertyChanged {
@@ -282,31 +281,31 @@ namespace Expand.Data.Importer {
 				UpdateProgress("Loading OIC file " + zipFilePath + "...");
 				using (ZipArchive archive = ZipArchive.Read(zipFilePath)) {
 					foreach (ZipItem item in archive) {
-						ImportFile File = null;
+						ImportFile importFile = null;
 						UpdateProgress("Loading OIC sheet " + item.Name + "...");
 						// Sheets are matched with Contains on the entry name. "XXTLS_BASE_REM.csv"
 						// is not a substring of "XXTLS_BASE_REM_VAS.csv", so the two do not
 						// collide. Entries that match no known name are ignored.
 						if (item.Name.Contains("XXTLS_BASE_REM.csv")) {
-							File = BaseRem;
+							importFile = BaseRem;
 						} else if (item.Name.Contains("XXTLS_BASE_REM_VAS.csv")) {
-							File = BaseRemVas;
+							importFile = BaseRemVas;
 						} else if (item.Name.Contains("XXTLS_CXD_ATTRIBUTES.csv")) {
-							File = Cxd;
+							importFile = Cxd;
 						} else if (item.Name.Contains("XXTLS_MRO_OFFSET_ARO.csv")) {
-							File = Mro;
+							importFile = Mro;
 						} else if (item.Name.Contains("XXTLS_REBATE_AMOUNT.csv")) {
-							File = Rebate;
+							importFile = Rebate;
 						} else if (item.Name.Contains("XXTLS_PPM_CASUAL.csv")) {
-							File = PpmCasual;
+							importFile = PpmCasual;
 						}
-						if (File != null) {
+						if (importFile != null) {
 							// The entry is extracted into memory and rewound to the start before
 							// parsing. Otherwise the loader would read from the end of the stream.
 							using (MemoryStream ms = new MemoryStream()) {
 								item.Extract(ms);
 								ms.Seek(0, SeekOrigin.Begin);
-								File.LoadDocument(item.Name, ms, DocumentFormat.Csv);
+								importFile.LoadDocument(item.Name, ms, DocumentFormat.Csv);
 							}
 						}
 					}
@@ -375,8 +374,7 @@ namespace Expand.Data.Importer {
 				UpdateProgress(string.Format("Processing CXD Attribute record, line {0} of {1}...", CurrentProgress, Cxd.RowCount), newlog);
 				newlog.FileName = "CXD Attributes";
 				newlog.Line = i;
-				string ProductCode = "";
-				ProductCode = Cxd[i, cCxdTag];
+				string ProductCode = Cxd[i, cCxdTag];
 				newlog.Product = ProductCode;
 				if (!string.IsNullOrEmpty(ProductCode)) {
 					// The descriptor is matched on the TAG value, ignoring case. A descriptor
@@ -400,10 +398,8 @@ namespace Expand.Data.Importer {
 					// value, including empty or lower-case "y", marks it obsolete. This is set on
 					// every row, so the last row for a product code decides.
 					descriptor.IsObsolete = Cxd[i, cBaseRemEnabled_Flag] == "Y" ? false : true;
-					DateTime? StartDate = null;
-					DateTime? EndDate = null;
-					StartDate = Cxd.DateValue(i, cCxdStart_Date_Active);
-					EndDate = Cxd.DateValue(i, cCxdEnd_Date_Active);
+					DateTime? StartDate = Cxd.DateValue(i, cCxdStart_Date_Active);
+					DateTime? EndDate = Cxd.DateValue(i, cCxdEnd_Date_Active);
 					// The validity window only widens. The earliest start date is kept, and a row
 					// with no end date clears EndDate, meaning open-ended. A later end date
 					// replaces an earlier one only while an end date is already set.
@@ -1030,11 +1026,10 @@ namespace Expand.Data.Importer {
 				newlog.ProductType = "Vas";
 				newlog.Product = BaseRemVas[i, cBaseRemDescription];
 
-				VendorServiceProduct product = null;
 				var LegacyCode = BaseRemVas[i, cBaseRemVasTag] ?? "";
 				var CommissionCode = LegacyCode;
 				var LookupCode = BaseRemVas[i, cBaseRemVasLookup_Code] ?? LegacyCode;
-				product = CurrentProducts.FirstOrDefault(p => (p.LookupCode?.ToLower() ?? "") == (LookupCode?.ToLower() ?? ""));
+				VendorServiceProduct product = CurrentProducts.FirstOrDefault(p => (p.LookupCode?.ToLower() ?? "") == (LookupCode?.ToLower() ?? ""));
 
 
 				var StartDate = BaseRemVas.DateValue(i, cBaseRemVasStart_Date_Active);
@@ -1107,11 +1102,10 @@ namespace Expand.Data.Importer {
 				newlog.ProductType = "Post Paid Mobile Rebate";
 				newlog.Product = Rebate[i, cBaseRemDescription];
 
-				VendorServiceProduct product = null;
 				var LegacyCode = Rebate[i, cRebateTag] ?? "";
 				var CommissionCode = LegacyCode;
 				var LookupCode = Rebate[i, cRebateLookup_Code] ?? LegacyCode;
-				product = CurrentProducts.FirstOrDefault(p => (p.LookupCode?.ToLower() ?? "") == (LookupCode?.ToLower() ?? ""));
+				VendorServiceProduct product = CurrentProducts.FirstOrDefault(p => (p.LookupCode?.ToLower() ?? "") == (LookupCode?.ToLower() ?? ""));
 
 
 				var StartDate = Rebate.DateValue(i, cRebateStart_Date_Active);

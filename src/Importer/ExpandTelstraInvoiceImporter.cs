@@ -222,8 +222,7 @@ namespace Expand.Data.Importer
                         // re-importing the same file updates the existing payment rather than
                         // adding a duplicate.
                         var UniqueID = SupplierCommissionPayment.GetUniqueIDInvoicePart(InvoiceNumber, i);
-                        SupplierCommissionPayment p;
-                        p = Session.FindObject<SupplierCommissionPayment>(new FunctionOperator(FunctionOperatorType.Contains, SupplierCommissionPayment.Fields.UniqueID, new OperandValue(UniqueID)));
+                        SupplierCommissionPayment p = Session.FindObject<SupplierCommissionPayment>(new FunctionOperator(FunctionOperatorType.Contains, SupplierCommissionPayment.Fields.UniqueID, new OperandValue(UniqueID)));
                         if (p is null)
                         {
                             log.IsNewItem = true;
